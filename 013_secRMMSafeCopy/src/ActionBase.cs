@@ -192,7 +192,7 @@ namespace secRMMSafeCopy
         /// </summary>
         protected enum m_enumCopyPhase
         {
-            COLLECTINFO,
+            VALIDATION,
             SECURITYCHECK,
             PROCESS,
             REPORT

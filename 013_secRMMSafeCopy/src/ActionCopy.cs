@@ -65,6 +65,11 @@ namespace secRMMSafeCopy
         /// </summary>
         public AutoResetEvent m_AutoResetEventUIProcessed = new AutoResetEvent(false);
 
+        /// <summary>
+        /// The approval form of the last ProcessPreApproval (null when none was asked).
+        /// </summary>
+        public FormPreApproval m_FormPreApproval;
+
 
         // ------------------
         // Current action performed...update UI via this object
@@ -208,7 +213,7 @@ namespace secRMMSafeCopy
             {
                 // Approval is asked for only once, just before the real copy. Refusal skips the
                 // loop and leaves boolReturn false.
-                boolProceed = ProcessPreApproval();
+                boolProceed = ProcessPreApproval(true);
             }
             if (boolProceed)
             {
@@ -391,7 +396,10 @@ namespace secRMMSafeCopy
         /// Get approval for copy operation if required
         /// </summary>
         /// <returns></returns>
-        private bool ProcessPreApproval()
+        /// <summary>
+        /// boolOnWorkerThread_in: called from the copy thread, so the form is shown on the UI thread.
+        /// </summary>
+        public bool ProcessPreApproval(bool boolOnWorkerThread_in)
         {
             bool boolReturn = true;
             // Approval is needed only when the setting is exactly the string "1".
@@ -420,12 +428,20 @@ namespace secRMMSafeCopy
 
                 // The form is created and shown on the UI thread because this method runs on the
                 // background worker. The result is passed out through the captured local.
-                m_Form1.DoWorkOnUIThread(new MethodInvoker(delegate()
+                MethodInvoker ask = new MethodInvoker(delegate()
                 {
-                    FormPreApproval formPreApproval = new FormPreApproval("GetApprovalToPerformCopy", copies, m_Form1);
-                    result = formPreApproval.ShowDialog();
-                    formPreApproval.Dispose();
-                }));
+                    m_FormPreApproval = new FormPreApproval("GetApprovalToPerformCopy", copies, m_Form1);
+                    result = m_FormPreApproval.ShowDialog();
+                    m_FormPreApproval.Dispose();
+                });
+                if (boolOnWorkerThread_in)
+                {
+                    m_Form1.DoWorkOnUIThread(ask);
+                }
+                else
+                {
+                    ask();
+                }
                 if (result == DialogResult.Cancel)
                 {
                     // Pre-approval failed.

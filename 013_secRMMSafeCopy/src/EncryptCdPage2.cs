@@ -230,11 +230,10 @@ namespace secRMMSafeCopy {
 		public void Save() {}
 
 		public void Cancel() {
-			throw new NotImplementedException();
 		}
 
 		public bool IsBusy {
-			get { throw new NotImplementedException(); }
+			get { return false; }
 		}
 
 		public bool PageValid {

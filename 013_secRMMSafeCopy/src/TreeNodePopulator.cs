@@ -158,7 +158,7 @@ namespace secRMMSafeCopy
                 this.m_Form1.m_secRMMShell = new secRMMShell(this.m_Form1);
             }
 
-            TreeView treeViewOfDrives = this.m_Form1.m_secRMMShell.GetDrivesFromShell();
+            TreeNode treeViewOfDrives = this.m_Form1.m_secRMMShell.GetDrivesFromShell();
 
             // Initialize treeView with all the root nodes only:
             foreach (TreeNode treeNode in treeViewOfDrives.Nodes)

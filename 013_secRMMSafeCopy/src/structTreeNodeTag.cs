@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace secRMMSafeCopy
@@ -19,6 +20,13 @@ namespace secRMMSafeCopy
         public bool m_boolIsDevice;
         public bool m_boolIsDisk;
         public string m_stringToolTip;
+        public bool m_boolIsCdDvd;
+        public bool m_boolIsBitLockerVhd;
+
+        /// <summary>
+        /// Properties read for this node only (a CD/DVD drive's information), by key.
+        /// </summary>
+        private Dictionary<string, string> m_DictionaryUniqueProperties = new Dictionary<string, string>();
 
         /// <summary>
         /// Only the disk id, display text and WPD flag are set from arguments. The device and disk
@@ -32,6 +40,33 @@ namespace secRMMSafeCopy
             m_boolIsWPD = boolIsWPD_in;
             m_boolIsDevice = false;
             m_boolIsDisk = false;
+        }
+
+        public structTreeNodeTag(string stringDiskId_in, string stringDisplayText_in, bool boolIsWPD_in, bool boolIsCdDvd_in)
+            : this(stringDiskId_in, stringDisplayText_in, boolIsWPD_in)
+        {
+            m_boolIsCdDvd = boolIsCdDvd_in;
+        }
+
+        public string GetUniqueProperty(string stringKey_in)
+        {
+            string stringValue;
+            return m_DictionaryUniqueProperties.TryGetValue(stringKey_in, out stringValue) ? stringValue : null;
+        }
+
+        public void SetUniqueProperty(string stringKey_in, string stringValue_in)
+        {
+            m_DictionaryUniqueProperties[stringKey_in] = stringValue_in;
+        }
+
+        public bool DictionaryUniquePropertiesIsEmpty()
+        {
+            return m_DictionaryUniqueProperties.Count == 0;
+        }
+
+        public void DictionaryUniquePropertiesClear()
+        {
+            m_DictionaryUniqueProperties.Clear();
         }
 
         /// <summary>

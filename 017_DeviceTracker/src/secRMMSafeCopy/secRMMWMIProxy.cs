@@ -26,11 +26,11 @@ namespace secRMMSafeCopy
         private string m_stringMachineName;
         private string m_stringWMIConnectErrorMessage;
 
-        private DeviceTracker.Form1 m_Form1;
+        private System.Windows.Forms.Form m_Form1;
 
         private CryptographyDll.CryptographyDllWrapper m_CryptographyDllWrapper;
 
-        public secRMMWMIProxy(DeviceTracker.Form1 Form1_in)
+        public secRMMWMIProxy(System.Windows.Forms.Form Form1_in)
         {
             m_Form1 = Form1_in;
         }
