@@ -26,6 +26,7 @@ namespace secRMMSafeCopy
         private TreeNodePopulator m_TreeNodePopulator;
         private TreeNode m_TreeNodeOfContextMenu;
         private bool m_boolStarted = false;
+        private bool m_boolCloseWhenShown = false;
 
         public Form1()
         {
@@ -41,7 +42,7 @@ namespace secRMMSafeCopy
             if (!secRMMWMIProxy.secRMMWMIProxyNamespaceExists())
             {
                 MessageBox.Show("secRMM is not installed on this computer.", this.Text);
-                BeginInvoke(new MethodInvoker(Close));
+                m_boolCloseWhenShown = true;
                 return;
             }
 
@@ -61,7 +62,7 @@ namespace secRMMSafeCopy
                 formPreApproval.Dispose();
                 if (formPreApproval.ApprovalState != FormPreApproval.enumApprovalState.Approved)
                 {
-                    BeginInvoke(new MethodInvoker(Close));
+                    m_boolCloseWhenShown = true;
                     return;
                 }
             }
@@ -83,11 +84,19 @@ namespace secRMMSafeCopy
             if (stringAuthorization != null)
             {
                 MessageBox.Show(stringAuthorization + "\n" + m_TreeNodePopulator.stringNotAuthorizedReason, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Stop);
-                BeginInvoke(new MethodInvoker(Close));
+                m_boolCloseWhenShown = true;
                 return false;
             }
             treeNodeRemovableMedia.Expand();
             return true;
+        }
+
+        private void Form1_Shown(object sender, EventArgs e)
+        {
+            if (m_boolCloseWhenShown)
+            {
+                Close();
+            }
         }
 
         private void Form1_FormClosed(object sender, FormClosedEventArgs e)
