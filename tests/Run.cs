@@ -30,13 +30,14 @@ namespace Tests
         }
 
         // Runs "mono exe args" and returns (exit code, stdout + stderr).
-        public static (int Code, string Output) Mono(string exe, string args, IDictionary<string, string> env = null, string stdin = null, int timeoutMs = 120000)
+        public static (int Code, string Output) Mono(string exe, string args, IDictionary<string, string> env = null, string stdin = null, int timeoutMs = 120000, bool utf16 = false)
         {
             var psi = new ProcessStartInfo("mono", "--debug \"" + exe + "\" " + args)
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
                 RedirectStandardInput = true, WorkingDirectory = Path.GetDirectoryName(exe)
             };
+            if (utf16) psi.StandardOutputEncoding = System.Text.Encoding.Unicode;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             using (var p = Process.Start(psi))
