@@ -33,7 +33,7 @@ namespace Tests.P023
                 "127.0.0.1", port, "mailuser", encryptedPassword, "false" }.Select(a => "\"" + a + "\""))).Output.Trim();
 
         [Fact]
-        public void SendEmailDeliversToEveryRecipientWithTheDecryptedPassword()
+        public async Task SendEmailDeliversToEveryRecipientWithTheDecryptedPassword()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -41,11 +41,12 @@ namespace Tests.P023
             {
                 var session = Task.Run(() => Serve(listener));
                 string output = SendEmail(((IPEndPoint)listener.LocalEndpoint).Port.ToString(), new CryptographyDllWrapper().Encrypt("Pa55 word!"));
-                Assert.True(session.Wait(10000));
+                Assert.Same(session, await Task.WhenAny(session, Task.Delay(10000)));
+                var seen = await session;
                 Assert.Equal("True", output);
-                Assert.Equal(new[] { "<a@x.test>", "<b@y.test>" }, session.Result.Rcpt);
-                Assert.Equal("Pa55 word!", session.Result.Password);
-                Assert.Contains("<p>Hello from the test</p>", session.Result.Data);
+                Assert.Equal(new[] { "<a@x.test>", "<b@y.test>" }, seen.Rcpt);
+                Assert.Equal("Pa55 word!", seen.Password);
+                Assert.Contains("<p>Hello from the test</p>", seen.Data);
             }
             finally { listener.Stop(); }
         }
