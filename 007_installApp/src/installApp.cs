@@ -86,18 +86,8 @@ namespace installApp
             if (!needSecutiryPIN)
             {
                 // Reached only when no PIN is needed or the connect call returned no error;
-                // otherwise the connect error is returned unprinted here, and Main prints it.
+                // the install result, like a connect error, is returned and Main prints it.
                 errorMessage = mydev.InstallApp(stringAppxFileName_in);
-                if (!string.IsNullOrEmpty(errorMessage))
-                {
-                    // Emit the status text to stdout
-                    foreach (var part in errorMessage.Split('\n'))
-                    {
-                        // Split on '\n' only, so TrimEnd removes the '\r' left over from "\r\n"
-                        // line endings.
-                        Console.WriteLine(part.TrimEnd());
-                    }
-                }
             }
 
             return errorMessage;

@@ -88,8 +88,7 @@ namespace secRMMDevicePortal
                 sbOutput.Append(Environment.NewLine);
 
 
-                // Without a DataMember attribute IpAddresses is never filled by the serializer, so
-                // it stays null and this block is skipped.
+                // IpAddresses may be absent.
                 if (oAdapters.IpAddresses != null)
                 {
                     int intIpAddressArrayIndex = 0;
@@ -294,9 +293,7 @@ namespace secRMMDevicePortal
             [System.Runtime.Serialization.DataMember]
             internal List<Gateways> Gateways;
 
-            /// <summary>
-            /// This member has no DataMember attribute, so the serializer never sets it.
-            /// </summary>
+            [System.Runtime.Serialization.DataMember]
             internal List<IpAddresses> IpAddresses;
         }
 

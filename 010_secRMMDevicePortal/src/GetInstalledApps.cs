@@ -137,9 +137,9 @@ namespace secRMMDevicePortal
                     stringBuilder.Append(String.Format("package: {0} - {1} {2}.{3}.{4}.{5}",
                         installedPackage.PackageFullName,
                         installedPackage.Name,
-                        installedPackage.Version.Build,
                         installedPackage.Version.Major,
                         installedPackage.Version.Minor,
+                        installedPackage.Version.Build,
                         installedPackage.Version.Revision));
                     stringBuilder.Append(System.Environment.NewLine);
                 }

@@ -105,8 +105,7 @@ namespace secRMMDevicePortal
                 sbOutput.Append(Environment.NewLine);
 
 
-                // Without a DataMember attribute ProfilesList is never deserialized, so it stays
-                // null and profiles are never printed.
+                // ProfilesList may be absent.
                 if (oInterfaces.ProfilesList != null)
                 {
                     int intProfilesListArrayIndex = 0;
@@ -163,6 +162,7 @@ namespace secRMMDevicePortal
 
 
             //can be empty
+            [System.Runtime.Serialization.DataMember]
             internal List<ProfilesList> ProfilesList;
         }
 

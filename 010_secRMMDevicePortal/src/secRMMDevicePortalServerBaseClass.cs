@@ -148,7 +148,8 @@ namespace secRMMDevicePortal
                         headerIndex++;
                     }
                 }
-                _uri = _uri + "?" + stringBuilder.ToString();
+                if (stringBuilder.Length > 0)
+                    _uri = _uri + (_uri.Contains("?") ? "&" : "?") + stringBuilder.ToString();
                 System.Diagnostics.Trace.WriteLine(String.Format("secRMMDevicePortal: HttpPostExpect200 WebRequest {0}", _uri.Split('?')[0]));
                 // create the web request
                 HttpWebRequest httpWebRequest = WebRequest.Create(_uri) as HttpWebRequest;
