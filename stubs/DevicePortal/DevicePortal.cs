@@ -41,8 +41,11 @@ namespace DevicePortal
             int i = Array.IndexOf(args, "--pin");
             if (i > 0) pin = args[i + 1];
             TcpListener http = new TcpListener(IPAddress.Loopback, 10080), https = new TcpListener(IPAddress.Loopback, 10443);
-            http.Start();
-            https.Start();
+            foreach (TcpListener listener in new[] { http, https })
+            {
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                listener.Start();
+            }
             new Thread(() => Accept(https, true)) { IsBackground = true }.Start();
             Console.WriteLine("DevicePortal listening on http://127.0.0.1:10080 and https://127.0.0.1:10443" + (pin != null ? " (PIN required)" : ""));
             Accept(http, false);
@@ -133,6 +136,7 @@ namespace DevicePortal
             }
             if (path == "/api/authorize/pair" && method == "POST")
             {
+                if (query["persistent"] != "0" && query["persistent"] != "1") return "400 Bad Request";
                 if (pin == null || query["pin"] != pin) return "401 Unauthorized";
                 string wmid = Guid.NewGuid().ToString("N");
                 sessions.Add(wmid);

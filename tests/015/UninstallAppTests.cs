@@ -1,0 +1,27 @@
+using Xunit;
+
+namespace Tests
+{
+    public class UninstallAppTests
+    {
+        [Fact]
+        public void RemovesOnlyThePackagesStartingWithThePrefix()
+        {
+            using (var portal = new DevicePortalStandIn())
+            {
+                Assert.Equal(0, portal.Tool("015_uninstallApp", "uninstallApp.exe", "uninstall \"  fabrikam.SCANNER \"").Code);
+                string output = portal.InstalledApps();
+                Assert.DoesNotContain("Fabrikam.Scanner", output);
+                Assert.Contains("Contoso.Notes_1.2.3.4_x64__8wekyb3d8bbwe", output);
+            }
+        }
+
+        [Fact]
+        public void BlankNameIsAnError()
+        {
+            var result = Run.Mono(Run.Exe("015_uninstallApp", "uninstallApp.exe"), "\" \"");
+            Assert.Contains("Error: You must pass in the appx PackageFullName.", result.Output);
+            Assert.NotEqual(0, result.Code);
+        }
+    }
+}
