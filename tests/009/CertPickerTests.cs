@@ -33,10 +33,11 @@ namespace Tests.P009
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
                 string listed = "no dialog";
                 bool done = false;
+                var forms = Application.OpenForms;   // Windows Forms must start on the dialog's thread, not the user's
                 var user = new Thread(() =>
                 {
                     Form form = null;
-                    while (!done && form == null) { Thread.Sleep(100); form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible); }
+                    while (!done && form == null) { Thread.Sleep(100); form = forms.Cast<Form>().FirstOrDefault(f => f.Visible); }
                     form?.Invoke((Action)(() =>
                     {
                         var list = form.Controls.OfType<ListView>().Single();
