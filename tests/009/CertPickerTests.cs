@@ -57,8 +57,9 @@ namespace Tests.P009
         static string Pick(string input, bool ok)
         {
             var domain = AppDomain.CreateDomain("picker", null, AppDomain.CurrentDomain.SetupInformation);
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             try { return ((Picker)domain.CreateInstanceAndUnwrap(typeof(Picker).Assembly.FullName, typeof(Picker).FullName)).Pick(ConfigHome, input, ok); }
-            finally { AppDomain.Unload(domain); }
+            finally { AppDomain.Unload(domain); Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
         }
 
         [Fact]
