@@ -54,12 +54,18 @@ namespace Tests.P009
             }
         }
 
-        static string Pick(string input, bool ok)
+        // One domain for every pick: Windows Forms starts once in it, and it stays pointed at the private store.
+        static readonly Lazy<Picker> Domain = new Lazy<Picker>(() =>
         {
             var domain = AppDomain.CreateDomain("picker", null, AppDomain.CurrentDomain.SetupInformation);
+            return (Picker)domain.CreateInstanceAndUnwrap(typeof(Picker).Assembly.FullName, typeof(Picker).FullName);
+        });
+
+        static string Pick(string input, bool ok)
+        {
             string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            try { return ((Picker)domain.CreateInstanceAndUnwrap(typeof(Picker).Assembly.FullName, typeof(Picker).FullName)).Pick(ConfigHome, input, ok); }
-            finally { AppDomain.Unload(domain); Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
+            try { return Domain.Value.Pick(ConfigHome, input, ok); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
         }
 
         [Fact]
