@@ -111,19 +111,20 @@ namespace DeviceTracker
                                 if (stringDiskName != null)
                                 {
                                     stringDeviceName += stringDiskName;
+                                    string stringDeviceKey = stringDeviceName;
                                     // The serial is appended only when it differs from the disk
                                     // name, so the two are not shown twice.
                                     if (stringDiskName != stringVolumeSerialNumber)
                                     {
                                         stringDeviceName = stringDeviceName + " " + stringVolumeSerialNumber;
                                     }
-                                    comboBoxDevice.Items.Add(stringDeviceName);
+                                    comboBoxDevice.Items.Add(new DeviceItem { Key = stringDeviceKey, Text = stringDeviceName });
 
                                 }
                             }
                             else
                             {
-                                comboBoxDevice.Items.Add(stringRemovableMediaDevice + " " + stringVolumeSerialNumber);
+                                comboBoxDevice.Items.Add(new DeviceItem { Key = stringRemovableMediaDevice, Text = stringRemovableMediaDevice + " " + stringVolumeSerialNumber });
                             }
                         }
                         // This runs after each entry, not once at the end. A single device is
@@ -348,10 +349,10 @@ namespace DeviceTracker
         {
             if (comboBoxDevice.SelectedItem != null)
             {
-                // Takes the text before the first space. For example, "E: 1A2B3C4D" gives "E:".
-                // Only a two-character token ending in ':' is read as a drive path; everything
-                // else goes through the portable-device copy.
-                string stringDrive = comboBoxDevice.SelectedItem.ToString().Split(' ')[0];
+                // The item's device key, e.g. "E:" for "E: 1A2B3C4D". Only a two-character key
+                // ending in ':' is read as a drive path; everything else goes through the
+                // portable-device copy.
+                string stringDrive = ((DeviceItem)comboBoxDevice.SelectedItem).Key;
                 if ((stringDrive.Length == 2) && (stringDrive.EndsWith(":")))
                 {
                     ProcessDeviceTrackerFileLogicalDisk(stringDrive);
@@ -469,6 +470,16 @@ namespace DeviceTracker
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// A device list entry: the text shown and the device it names ("E:" or "&lt;device&gt;\&lt;disk&gt;").
+        /// </summary>
+        private class DeviceItem
+        {
+            public string Key;
+            public string Text;
+            public override string ToString() { return Text; }
         }
 
         private void AddRow(string stringProperty_in, string stringValue_in)

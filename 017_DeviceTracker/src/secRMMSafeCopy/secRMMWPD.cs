@@ -340,12 +340,9 @@ namespace secRMMSafeCopy
             string stringDeviceId = null;
             string stringStoragePath = null;
 
-            boolResult = GetDeviceIdAndStoragePath(stringWPDFileName_in, out stringDeviceId, out stringStoragePath);
-
-    
-            // The path must contain a device id and storage path before any WMI call. Parsing
-            // alone sets boolResult, so it is cleared again below unless the reply is "1".
-            if (boolResult && ConnectToWMINamespace())
+            // The path must contain a device id and storage path before any WMI call. Only a
+            // reply of "1" sets the result.
+            if (GetDeviceIdAndStoragePath(stringWPDFileName_in, out stringDeviceId, out stringStoragePath) && ConnectToWMINamespace())
             {
                 string stringMethodName = "CopyFileFromDevice";
 
@@ -376,8 +373,6 @@ namespace secRMMSafeCopy
                     MessageBox.Show(e.Message);
                 }
                 
-                // When the invoke fails, the result still reflects the successful path parse and
-                // stays true.
                 if(ManagementBaseObjectOutParams != null)
                 {
                     //Get an output parameter
