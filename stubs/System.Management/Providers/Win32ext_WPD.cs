@@ -3,7 +3,7 @@
 // device's storages (e.g. "Internal Storage") holding the device's folders and files; its properties file
 // device.xml holds one instance in the repository format (strId, strManufacturer, strDisk1Name,
 // strDisk1Description, strDisk1SerialNumber, strDisk1ObjectId, strDisk2…; strFriendlyName defaults to the
-// folder's name). Each device folder is one Win32ext_WPD instance.
+// folder's name; the class's other properties are null when absent). Each device folder is one Win32ext_WPD instance.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -13,6 +13,9 @@ namespace System.Management.Providers
     public static class Win32ext_WPD
     {
         public const string Namespace = @"root\CIMV2";
+
+        static readonly string[] s_properties = { "strId", "strFriendlyName", "strManufacturer", "strDisk1Name", "strDisk1Description",
+            "strDisk1SerialNumber", "strDisk1ObjectId", "strDisk2Name", "strDisk2Description", "strDisk2SerialNumber", "strDisk2ObjectId" };
 
         // The device folder of the device with this friendly name (case-insensitive), null when not connected.
         public static string DeviceFolder(string friendlyName)
@@ -31,6 +34,7 @@ namespace System.Management.Providers
                 var props = WmiRepository.ReadInstances(Namespace + @"\Win32ext_WPD\" + Path.GetFileName(device), "device").FirstOrDefault()
                     ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 if (!props.ContainsKey("strFriendlyName")) props["strFriendlyName"] = Path.GetFileName(device);
+                foreach (string p in s_properties) if (!props.ContainsKey(p)) props[p] = null;
                 yield return props;
             }
         }
