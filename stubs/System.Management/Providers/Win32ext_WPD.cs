@@ -2,8 +2,8 @@
 // A portable device is a folder <namespace>/Win32ext_WPD/<friendly name>/ of the repository: its subfolders are the
 // device's storages (e.g. "Internal Storage") holding the device's folders and files; its properties file
 // device.xml holds one instance in the repository format (strId, strManufacturer, strDisk1Name,
-// strDisk1Description, strDisk1SerialNumber, strDisk1ObjectId, strDisk2…; strFriendlyName defaults to the
-// folder's name; the class's other properties are null when absent). Each device folder is one Win32ext_WPD instance.
+// strDisk1Description, strDisk1SerialNumber, strDisk1ObjectId, strDisk2…; strFriendlyName is the folder's
+// name; the class's other properties are null when absent). Each device folder is one Win32ext_WPD instance.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -33,7 +33,7 @@ namespace System.Management.Providers
             {
                 var props = WmiRepository.ReadInstances(Namespace + @"\Win32ext_WPD\" + Path.GetFileName(device), "device").FirstOrDefault()
                     ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                if (!props.ContainsKey("strFriendlyName")) props["strFriendlyName"] = Path.GetFileName(device);
+                props["strFriendlyName"] = Path.GetFileName(device);
                 foreach (string p in s_properties) if (!props.ContainsKey(p)) props[p] = null;
                 yield return props;
             }
