@@ -47,7 +47,19 @@ namespace secRMMMDMIntune
                 // checks only matters if both are ever set.
                 if (ProgramArgumentsIn.m_ProgramArgumentsIntune != null)
                 {
-                    mdmInterface = new IntuneGraphApiV2(ProgramArgumentsIn.m_ProgramArgumentsIntune);
+                    // IntuneGraphApiV2 does GETUSERPOLICY, TESTCONNECTION2 and GETDEVICE2;
+                    // IntuneGraphApi does the other Intune commands.
+                    string stringFunctionName = ProgramArgumentsIn.m_ProgramArgumentsIntune.GetStringProperty(ProgramArgumentsBaseClass.m_stringFunctionName);
+                    if ((stringFunctionName == ProgramArgumentsIntune.m_stringGETUSERPOLICY) ||
+                        (stringFunctionName == ProgramArgumentsIntune.m_stringTESTCONNECTION2) ||
+                        (stringFunctionName == ProgramArgumentsIntune.m_stringGETDEVICE2))
+                    {
+                        mdmInterface = new IntuneGraphApiV2(ProgramArgumentsIn.m_ProgramArgumentsIntune);
+                    }
+                    else
+                    {
+                        mdmInterface = new IntuneGraphApi(ProgramArgumentsIn.m_ProgramArgumentsIntune);
+                    }
                 }
                 else if (ProgramArgumentsIn.m_ProgramArgumentsSCCM != null)
                 {
@@ -192,7 +204,7 @@ namespace secRMMMDMIntune
                 }
                 else
                 {
-                    exitCode = ExitCode.Success;
+                    exitCode = ExitCode.Failed;
                 }
             }
             else

@@ -361,7 +361,7 @@ namespace secRMMMDMIntune.MDM.Intune
 
          // optional properties
          m_stringDeviceSerialNumber = m_ProgramArguments.GetStringProperty(m_stringsecRMMSerialNumberParameter);
-         m_stringAzureDeviceId = m_ProgramArguments.GetStringProperty("AzureADDeviceId");
+         m_stringAzureADDeviceId = m_ProgramArguments.GetStringProperty("AzureADDeviceId");
 
          return boolRetVal;
       }
@@ -379,7 +379,7 @@ namespace secRMMMDMIntune.MDM.Intune
          Log("IntuneGraphApi.GetProgramArgumentsDELLINK enter.");
 
          // required properties
-         m_stringAzureDeviceId = m_ProgramArguments.GetStringProperty("AzureADDeviceId");
+         m_stringAzureADDeviceId = m_ProgramArguments.GetStringProperty("AzureADDeviceId");
 
          return boolRetVal;
       }
@@ -712,6 +712,13 @@ namespace secRMMMDMIntune.MDM.Intune
          // Get the program arguments based on test
          // --------------------------------------------
          this.GetProgramArguments(m_stringFunctionName);
+
+         // The link commands carry no credentials: sign in with the settings secRMM holds.
+         if ((m_stringFunctionName == "INTUNE_ADDLINK") || (m_stringFunctionName == "INTUNE_DELLINK"))
+         {
+            GetRequireMDMEnrollmentFromSecRMM();
+            ConnectToAzureTenantLinkMobileDevices(m_stringAuthorizationMethod, m_stringTenantId, m_stringApplicationId, m_stringUserId, m_stringPassword);
+         }
 
          // --------------------------------------------
          // Process based on test
