@@ -381,8 +381,9 @@ namespace secRMMGetAzureVC
                 else
                 {
                     // Exit -4: no QR code. The error was already reported in
-                    // CallAzureRequestServiceRestApiToGetQrCodeImage.
-                    App.ShutdownApp(-4);
+                    // CallAzureRequestServiceRestApiToGetQrCodeImage. Shutdown must run on the UI
+                    // thread.
+                    this.Dispatcher.BeginInvoke((Action)delegate () { App.ShutdownApp(-4); });
                 }
             }
         }
