@@ -140,17 +140,19 @@ namespace Tests.P012
             Assert.Contains(expected, output);
         }
 
-        [Fact]
-        public void GetDeviceAnswersFromFreshIntuneCacheFiles()
+        [Theory]
+        [InlineData("SER1", "Enrolled", 0, "Intune MDM Name: Phone1(aad-1), IMEI: 350000000000001, UserId: u-1, Type: iPhone, Compliant: compliant")]
+        [InlineData("SER2", "Compliant", 255, "ERROR: SerialNumber: SER2 Mobile device is MDM enrolled but not compliant.")]
+        public void GetDeviceAnswersFromFreshCacheFilesOfGetAll(string serial, string state, int expectedCode, string expected)
         {
+            // The cache files hold what INTUNE_GETALL printed, split at its marker line, as a refresh saves them.
             string cache = Run.TempDir();
-            File.WriteAllText(Path.Combine(cache, "secRMMCacheIntune.txt"),
-                "{\"value\":[{\"displayName\":\"Phone1\",\"id\":\"aad-1\",\"secRMMSerialNumber\":\"SER1\"}]}");
-            File.WriteAllText(Path.Combine(cache, "secRMMCacheIntune2.txt"),
-                "{\"value\":[{\"id\":\"md-1\",\"userId\":\"u-1\",\"deviceName\":\"Phone1\",\"azureADDeviceId\":\"aad-1\",\"complianceState\":\"compliant\",\"hardwareInformation\":{\"imei\":\"350000000000001\"}}]}");
-            var (code, output) = azure.Intune("INTUNE_GETDEVICE SER1 " + Value("Enrolled", cache + "/") + " 0");
-            Assert.Equal(0, code);
-            Assert.Contains("Intune MDM Name: Phone1(aad-1), IMEI: 350000000000001, UserId: u-1, Compliant: compliant", output);
+            string[] parts = azure.Intune("INTUNE_GETALL " + Value("Enrolled") + " 0").Output.Split(new[] { "//===Intune Data===" }, StringSplitOptions.None);
+            File.WriteAllText(Path.Combine(cache, "secRMMCacheIntune.txt"), parts[0]);
+            File.WriteAllText(Path.Combine(cache, "secRMMCacheIntune2.txt"), parts[1]);
+            var (code, output) = azure.Intune($"INTUNE_GETDEVICE {serial} {Value(state, cache + "/")} 0");
+            Assert.Equal(expectedCode, code);
+            Assert.Contains(expected, output);
         }
     }
 }
