@@ -69,7 +69,7 @@ namespace secRMMSafeCopy
 
             m_boolStarted = true;
             m_secRMMWMIProxy.WriteToSecRMMEventLog(secRMMWMIProxy.SafeCopyMessageIds.SafeCopyStarted, "secRMM SafeCopy started");
-            SetToolStripStatusLabel3Text(string.Format("secRMM {0} (installed {1}). Select a folder in one tree, then right-click what to copy in the other.",
+            SetToolStripStatusLabel3Text(string.Format("secRMM {0} (installed {1}). Ready.",
                 m_TreeNodePopulator.stringVersion, m_TreeNodePopulator.stringInstallDateTime));
         }
 
