@@ -13,8 +13,17 @@ using Xunit;
 
 namespace Tests.SafeCopy013
 {
-    public class SafeCopyStartTests
+    public class SafeCopyStartTests : IDisposable
     {
+        static readonly List<string> s_dirs = new List<string>();
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", null);
+            foreach (string dir in s_dirs) Directory.Delete(dir, true);
+            s_dirs.Clear();
+        }
+
         // A repository whose machine policy names these allowed users (null: no repository at all).
         static void Repository(string allowedUsers)
         {
@@ -22,6 +31,7 @@ namespace Tests.SafeCopy013
             if (allowedUsers != null)
             {
                 dir = Run.TempDir();
+                s_dirs.Add(dir);
                 string state = Path.Combine(dir, "root", "CIMV2", "secRMMSafeCopyWMIProvider");
                 Directory.CreateDirectory(state);
                 File.WriteAllText(Path.Combine(state, "Default.xml"), "<SafeCopy><AllowedUsers>" + allowedUsers +
