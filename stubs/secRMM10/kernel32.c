@@ -25,3 +25,16 @@ int FreeLibrary(void *module)
 {
     return module && dlclose(module) == 0;
 }
+
+/* Named pipes (013's FormPreApproval, through the dllmap in its secRMMSafeCopy.exe.config): there are none here,
+ * so CreateNamedPipe answers INVALID_HANDLE_VALUE and ConnectNamedPipe fails. */
+void *CreateNamedPipe(const char *name, unsigned openMode, unsigned pipeMode, unsigned maxInstances,
+                      unsigned outSize, unsigned inSize, unsigned timeout, void *security)
+{
+    return (void *)-1;
+}
+
+int ConnectNamedPipe(void *pipe, void *overlapped)
+{
+    return 0;
+}
