@@ -140,7 +140,9 @@ namespace secRMMSafeCopy
             progressBar1.Value = 1;
             progressBar1.Step = 1;
 
-            GetApproval();
+            // Mono raises Load before the form's handle is complete (Invoke from another thread would then run
+            // inline), so the approval threads start once the form is up.
+            BeginInvoke(new MethodInvoker(GetApproval));
         }
 
         /// <summary>
