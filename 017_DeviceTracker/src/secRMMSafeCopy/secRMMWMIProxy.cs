@@ -478,6 +478,67 @@ namespace secRMMSafeCopy
         }
 
         /// <summary>
+        /// The CD requests: "Verb~field~..." with the fields in the order of the parameters. Returns ""
+        /// on success, else the provider's error (or why it could not be asked).
+        /// </summary>
+        private string CallCdRequest(string stringVerb_in, params object[] arrayOfFields_in)
+        {
+            string stringReturnValue = m_stringWMIConnectErrorMessage;
+
+            if (ConnectToSecRMMWMINamespace())
+            {
+                string stringMethodName = "SafeCopy";
+
+                ManagementBaseObject ManagementBaseObjectInParams = null;
+                try
+                {
+                    string stringDataEncrypted = SetWMIInputParameterValue(stringVerb_in + "~" + string.Join("~", arrayOfFields_in));
+
+                    ManagementBaseObjectInParams = m_ManagementClass.GetMethodParameters(stringMethodName);
+                    ManagementBaseObjectInParams.Properties["strData_in"].Value = stringDataEncrypted;
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show("Proxy Error 6" + e.Message);
+                }
+
+                stringReturnValue = CallWMI(ref ManagementBaseObjectInParams, stringMethodName, stringVerb_in) ?? (stringVerb_in + " failed.");
+                if (ManagementBaseObjectInParams != null)
+                {
+                    ManagementBaseObjectInParams.Dispose();
+                }
+            }
+
+            return stringReturnValue ?? (stringVerb_in + ": not connected.");
+        }
+
+        public string CreateCd(string stringCdDriveLetter_in, string stringPassword_in, string stringFolderWithFiles_in, string stringFinalizeCd_in,
+            string stringOverwriteExistingOnCd_in, string stringUserId_in, string stringOutputErrorDebugFilesFolder_in, string stringLoggedOnUsersTempDirectory_in, int intDebug_in)
+        {
+            return CallCdRequest("CreateCd", stringCdDriveLetter_in, stringPassword_in, stringFolderWithFiles_in, stringFinalizeCd_in,
+                stringOverwriteExistingOnCd_in, stringUserId_in, stringOutputErrorDebugFilesFolder_in, stringLoggedOnUsersTempDirectory_in, intDebug_in);
+        }
+
+        public string UnlockEncryptedCd(string stringPassword_in, string stringEncryptedDataFileCompletePath_in, string stringDriveLetter_in, string stringFolder_in,
+            string stringUserId_in, string stringOutputErrorDebugFilesFolder_in, string stringLoggedOnUsersTempDirectory_in, int intDebug_in)
+        {
+            return CallCdRequest("UnlockEncryptedCd", stringPassword_in, stringEncryptedDataFileCompletePath_in, stringDriveLetter_in, stringFolder_in,
+                stringUserId_in, stringOutputErrorDebugFilesFolder_in, stringLoggedOnUsersTempDirectory_in, intDebug_in);
+        }
+
+        public string UnmountCd(string stringCdDriveLetter_in, string stringMountOrAccessPoint_in, int intSaveMountOrAccessPointBackToCd_in, int intFinalizeCd_in,
+            string stringUserId_in, string stringOutputErrorDebugFilesFolder_in, int intDebug_in)
+        {
+            return CallCdRequest("UnmountCd", stringCdDriveLetter_in, stringMountOrAccessPoint_in, intSaveMountOrAccessPointBackToCd_in, intFinalizeCd_in,
+                stringUserId_in, stringOutputErrorDebugFilesFolder_in, intDebug_in);
+        }
+
+        public string GetCdInfo(string stringCdDriveLetter_in, string stringUserId_in, string stringOutputErrorDebugFilesFolder_in, int intDebug_in)
+        {
+            return CallCdRequest("GetCdInfo", stringCdDriveLetter_in, stringUserId_in, stringOutputErrorDebugFilesFolder_in, intDebug_in);
+        }
+
+        /// <summary>
         /// Up to 7 attempts in total, because the post-decrement check lets intRetries run 5..0 and
         /// then stop at -1. A 2-second pause follows each failure, so the worst case is about 14 s
         /// of sleep on the UI thread. Returns null if every attempt fails.
