@@ -870,6 +870,8 @@ namespace secRMMSafeCopy
                                         {
                                             m_structTreeNodeTag.m_boolIsDevice = true;
                                             m_structTreeNodeTag.m_stringDeviceId = stringWPDParentSerialNumberKey;
+                                            // The logical disk of a CD/DVD/Blu-ray drive is a "CD-ROM Disc".
+                                            m_structTreeNodeTag.m_boolIsCdDvd = (stringDescription == "CD-ROM Disc");
                                         }
 
                                         // Both WPD storage objects and removable disks are flagged
@@ -1129,6 +1131,7 @@ namespace secRMMSafeCopy
             }
 
             boolIsWPD_out = boolGotSomeInfo;
+            stringDescription_out = stringDescription;
 
             return stringHardwareId;
         }
