@@ -940,7 +940,8 @@ namespace secRMMSafeCopy
                     {
                         arguments += "-stringFolderNameForVhd_in " + stringParameterApostrophe + stringTemporaryUniqueFolderToPlaceTheUnlockedData_in + stringParameterApostrophe + " ";
                     }
-                    arguments += "-stringOutputErrorDebugFilesFolder_in " + stringParameterApostrophe + stringOutputErrorDebugFilesFolder_in + stringParameterApostrophe;
+                    // Without its trailing backslash, which would escape the closing quote.
+                    arguments += "-stringOutputErrorDebugFilesFolder_in " + stringParameterApostrophe + CallPowershell.FixTrailingSlashAtEndOfPath(stringOutputErrorDebugFilesFolder_in) + stringParameterApostrophe;
                     
                     string workingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
@@ -1521,7 +1522,8 @@ namespace secRMMSafeCopy
                     arguments += "-intSaveMountOrAccessPointBackToCd_in " + intSaveMountOrAccessPointBackToCd_in + " ";
                     arguments += "-intFinalizeCd_in " + intFinalizeCd_in + " ";
 
-                    arguments += "-stringOutputErrorDebugFilesFolder_in " + stringParameterApostrophe + stringOutputErrorDebugFilesFolder_in + stringParameterApostrophe;
+                    // Without its trailing backslash, which would escape the closing quote.
+                    arguments += "-stringOutputErrorDebugFilesFolder_in " + stringParameterApostrophe + CallPowershell.FixTrailingSlashAtEndOfPath(stringOutputErrorDebugFilesFolder_in) + stringParameterApostrophe;
 
                     string workingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 

@@ -639,7 +639,13 @@ namespace secRMMSafeCopy
                 
                 m_stringNamedPipeServerName = l_stringProcessName + l_stringProcessIdD6;
 
-                Thread l_ThreadGetNamedPipeServerStreamClientConnections = new Thread(GetNamedPipeServerStreamClientConnections);
+                // Mono has neither message-mode pipes nor WindowsIdentity.Owner: there the page goes without the
+                // script's messages instead of the thread's exception ending the program.
+                Thread l_ThreadGetNamedPipeServerStreamClientConnections = new Thread(() =>
+                {
+                    try { GetNamedPipeServerStreamClientConnections(); }
+                    catch (Exception e) when (e is PlatformNotSupportedException || e is NotImplementedException) { }
+                });
                 l_ThreadGetNamedPipeServerStreamClientConnections.Start();
             }
 

@@ -239,9 +239,29 @@ namespace secRMMSafeCopy
             toolStripMenuItemProperties.Visible = treeNode.Level > 0;
             toolStripMenuItemMapNetworkDrive.Visible = treeNode.TreeView == treeView1;
 
-            ArrayList arrayListCdItems = new ArrayList { toolStripMenuItemCreateEncryptedCd.Name, toolStripMenuItemUnlockEncryptedCd.Name, toolStripMenuItemUnmountCd.Name };
-            CdDvd.SetContextMenuStripOnTreeViewForCd(contextMenuStrip1,
-                boolIsCd ? arrayListCdItems : new ArrayList(), boolIsCd ? new ArrayList() : arrayListCdItems,
+            // A CD's items follow its disc, read again (GetCdInfo): create on a writable disc, unlock an encrypted
+            // one, unmount an unlocked one.
+            ArrayList arrayListCdItemsVisible = new ArrayList();
+            ArrayList arrayListCdItemsNotVisible = new ArrayList { toolStripMenuItemCreateEncryptedCd.Name, toolStripMenuItemUnlockEncryptedCd.Name, toolStripMenuItemUnmountCd.Name };
+            if (boolIsCd)
+            {
+                structTreeNodeTag structTreeNodeTagCd = GetStructTreeNodeTag(treeNode);
+                CdDvd.GetCdDvdProperties(ref structTreeNodeTagCd, false);
+                bool boolLoaded, boolFormatted, boolEncrypted, boolUnlocked, boolWriteProtected, boolMounted, boolEncryptedDataFile;
+                int intFreeSpace;
+                CdDvd.GetCdMediaProperties(treeNode, out boolLoaded, out boolFormatted, out boolEncrypted, out boolUnlocked, out boolWriteProtected, out boolMounted, out intFreeSpace);
+                bool.TryParse(structTreeNodeTagCd.GetUniqueProperty(CdDvd.m_stringEncryptedDataFileExists), out boolEncryptedDataFile);
+                bool[] arrayOfVisible = { boolLoaded && !boolWriteProtected, (boolEncrypted || boolEncryptedDataFile) && !boolUnlocked, boolUnlocked };
+                for (int i = arrayOfVisible.Length - 1; i >= 0; i--)
+                {
+                    if (arrayOfVisible[i])
+                    {
+                        arrayListCdItemsVisible.Add(arrayListCdItemsNotVisible[i]);
+                        arrayListCdItemsNotVisible.RemoveAt(i);
+                    }
+                }
+            }
+            CdDvd.SetContextMenuStripOnTreeViewForCd(contextMenuStrip1, arrayListCdItemsVisible, arrayListCdItemsNotVisible,
                 boolIsCd, CdDvd.IsTreeNodeCDEncryptedDataVhd(treeNode));
         }
 
@@ -414,17 +434,15 @@ namespace secRMMSafeCopy
                 wizardHost.Pages.Add(encryptCdPage3);
                 wizardHost.ShowDialog(this);
             }
+            RefreshTreeNode(treeNode);
         }
 
         private void toolStripMenuItemUnlockEncryptedCd_Click(object sender, EventArgs e)
         {
             TreeNode treeNode = m_TreeNodeOfContextMenu;
             structTreeNodeTag structTreeNodeTagCd = GetStructTreeNodeTag(treeNode);
+            // CdDvd shows its errors itself (none on Cancel).
             CdDvd.UnlockEncryptedCd(treeNode, ref structTreeNodeTagCd);
-            if (!string.IsNullOrEmpty(CdDvd.m_stringErrorMessageFromUnlockEncryptedCd))
-            {
-                MessageBox.Show(CdDvd.m_stringErrorMessageFromUnlockEncryptedCd, this.Text);
-            }
             CdDvd.VerifyUnlockEncryptedCdInTreeView2(treeNode, treeView1);
         }
 
@@ -432,9 +450,10 @@ namespace secRMMSafeCopy
         {
             TreeNode treeNode = m_TreeNodeOfContextMenu;
             CdDvd.UnmountCd(treeNode, GetStructTreeNodeTag(treeNode), 0, 0);
-            if (!string.IsNullOrEmpty(CdDvd.m_stringErrorMessageFromUnmountCd))
+            if (string.IsNullOrEmpty(CdDvd.m_stringErrorMessageFromUnmountCd))
             {
-                MessageBox.Show(CdDvd.m_stringErrorMessageFromUnmountCd, this.Text);
+                // The unlocked data's node goes with its mount point.
+                RefreshTreeNode(treeNode);
             }
         }
     }

@@ -1102,6 +1102,8 @@ namespace secRMMSafeCopy
                         boolGotSomeInfo = false;
 
                         object objectDescription = m_ManagementObject["Description"];
+                        // Also for a disk without a volume serial number, such as a blank CD.
+                        stringDescription_out = objectDescription as string;
                         object objectVolumeSerialNumber = m_ManagementObject["VolumeSerialNumber"];
                         if (objectVolumeSerialNumber != null)
                         {
@@ -1131,7 +1133,6 @@ namespace secRMMSafeCopy
             }
 
             boolIsWPD_out = boolGotSomeInfo;
-            stringDescription_out = stringDescription;
 
             return stringHardwareId;
         }
