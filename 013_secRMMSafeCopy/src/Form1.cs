@@ -239,7 +239,7 @@ namespace secRMMSafeCopy
             toolStripMenuItemProperties.Visible = treeNode.Level > 0;
             toolStripMenuItemMapNetworkDrive.Visible = treeNode.TreeView == treeView1;
 
-            // A CD's items follow its disc, read again (GetCdInfo): create on a writable disc, unlock an encrypted
+            // A CD's items follow its disc, read again (GetCdInfo): create on a writable (not finalized) disc, unlock an encrypted
             // one, unmount an unlocked one.
             ArrayList arrayListCdItemsVisible = new ArrayList();
             ArrayList arrayListCdItemsNotVisible = new ArrayList { toolStripMenuItemCreateEncryptedCd.Name, toolStripMenuItemUnlockEncryptedCd.Name, toolStripMenuItemUnmountCd.Name };
@@ -251,7 +251,9 @@ namespace secRMMSafeCopy
                 int intFreeSpace;
                 CdDvd.GetCdMediaProperties(treeNode, out boolLoaded, out boolFormatted, out boolEncrypted, out boolUnlocked, out boolWriteProtected, out boolMounted, out intFreeSpace);
                 bool.TryParse(structTreeNodeTagCd.GetUniqueProperty(CdDvd.m_stringEncryptedDataFileExists), out boolEncryptedDataFile);
-                bool[] arrayOfVisible = { boolLoaded && !boolWriteProtected, (boolEncrypted || boolEncryptedDataFile) && !boolUnlocked, boolUnlocked };
+                bool boolFinalized;
+                bool.TryParse(structTreeNodeTagCd.GetUniqueProperty(CdDvd.m_stringFinalized), out boolFinalized);
+                bool[] arrayOfVisible = { boolLoaded && !boolWriteProtected && !boolFinalized, (boolEncrypted || boolEncryptedDataFile) && !boolUnlocked, boolUnlocked };
                 for (int i = arrayOfVisible.Length - 1; i >= 0; i--)
                 {
                     if (arrayOfVisible[i])

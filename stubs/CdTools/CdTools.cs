@@ -17,6 +17,19 @@ static class CdTools
 {
     static int Main(string[] args)
     {
+        // Started by a path with backslashes (…net48\UserUtils\CdDvdBluray\UnmountCd.exe), Mono probes for the
+        // stand-in's assemblies elsewhere: they are loaded from the tool's own folder.
+        AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+        {
+            string file = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location.Replace('\\', '/')), new AssemblyName(e.Name).Name + ".dll");
+            return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+        };
+        return Run(args);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int Run(string[] args)
+    {
         var named = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var positional = new List<string>();
         for (int i = 0; i < args.Length; i++)
