@@ -3,8 +3,8 @@
 // stand-in's SafeCopy provider) and writes the <script>.ps1.out / .err files SafeCopy reads:
 //   powershell.exe -File <folder>\GetCdInfo.ps1 <drive>   (on PATH) GetCdInfo.ps1.out in <folder>\OutputErrorDebugFiles
 //   UnlockEncryptedCd.exe -stringVhdCompleteFilePath_in <vhd> -stringDriveLetterForVhd_in <letter>|-stringFolderNameForVhd_in <folder>
-//       -stringOutputErrorDebugFilesFolder_in <folder>   asks for the password (SECRMM_CD_PASSWORD answers it when set;
-//       empty: Cancel); Cancel exits -9 (Linux shows it as 247)
+//       -stringOutputErrorDebugFilesFolder_in <folder>   asks for the password (SECRMM_CD_PASSWORD answers it when set,
+//       "Cancel" pressing Cancel); Cancel exits -9 (Linux shows it as 247)
 //   UnmountCd.exe -stringCdDriveLetter_in <drive> [-stringMountOrAccessPoint_in <mount>] -stringOutputErrorDebugFilesFolder_in <folder>
 using System;
 using System.Collections.Generic;
@@ -56,7 +56,7 @@ static class CdTools
                 File.Delete(prefix + ".out");
                 File.Delete(prefix + ".err");
                 string password = Environment.GetEnvironmentVariable("SECRMM_CD_PASSWORD") ?? AskPassword(Arg("-stringVhdCompleteFilePath_in"));
-                if (string.IsNullOrEmpty(password)) return -9;
+                if (password == null || password == "Cancel") return -9;
                 secRMMSafeCopyWMIProvider.UnlockCd(password, Arg("-stringVhdCompleteFilePath_in"), Arg("-stringDriveLetterForVhd_in"), Arg("-stringFolderNameForVhd_in"), output);
                 return 0;
             case "unmountcd":
