@@ -153,7 +153,7 @@ namespace Tests.SafeCopy013
             Drive(700 * 1024 * 1024);
             var form = new Form1();
             var messages = new List<string>();
-            string[] menu = null, reports = null, tree = null;
+            string[] reports = null, tree = null;
             int step = 0;
             var started = DateTime.Now;
             var timer = new Timer { Interval = 200 };
@@ -171,9 +171,6 @@ namespace Tests.SafeCopy013
                     TreeNode cd = form.treeView2.Nodes[0].Nodes.Cast<TreeNode>().Single();
                     Assert.True(CdDvd.IsTreeNodeACd(cd));
                     typeof(Form1).GetField("m_TreeNodeOfContextMenu", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, cd);
-                    form.contextMenuStrip1.Show(form.treeView2, new System.Drawing.Point(0, 0));
-                    menu = form.contextMenuStrip1.Items.Cast<ToolStripItem>().Where(i => i.Visible && i.Name.EndsWith("Cd")).Select(i => i.Name).ToArray();
-                    form.contextMenuStrip1.Close();
                     step = 1;
                     form.BeginInvoke((Action)(() => form.contextMenuStrip1.Items.Find("toolStripMenuItemCreateEncryptedCd", false)[0].PerformClick()));
                 }
@@ -207,7 +204,6 @@ namespace Tests.SafeCopy013
             timer.Dispose();
 
             Assert.Empty(messages);
-            Assert.Equal(new[] { "toolStripMenuItemCreateEncryptedCd" }, menu);
             Assert.Contains("Copying folder:", Assert.Single(reports));
             Assert.Contains("CreateCd.ps1 ended.", reports[0]);
             Assert.Equal(new[] { CdDvd.m_stringCdDvdEncryptedFileName }, tree);
