@@ -303,7 +303,7 @@ namespace secRMMSafeCopy
             bool boolTargetIsWPD = true;
             if (string.IsNullOrEmpty(stringTarget_in) == false)
             {
-                if (stringTarget_in[1] == ':')
+                if (stringTarget_in[1] == ':' || stringTarget_in[0] == '/')
                 {
                     boolTargetIsWPD = false;
                 }
@@ -1221,7 +1221,7 @@ namespace secRMMSafeCopy
             // example, "C:\out2\x" must not count as inside "C:\out": the base becomes "C:\out\",
             // and "C:\out2\x" does not start with it. Both paths are normalized by GetFullPath
             // first, so ".." segments are resolved before the comparison.
-            string stringBase = Path.GetFullPath(stringDirectory_in).TrimEnd('\\', '/') + "\\";
+            string stringBase = Path.GetFullPath(stringDirectory_in).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string stringFull = Path.GetFullPath(stringPath_in);
             // The comparison ignores case because Windows paths are case-insensitive.
             return stringFull.StartsWith(stringBase, StringComparison.OrdinalIgnoreCase);

@@ -2186,7 +2186,7 @@ namespace secRMMSafeCopy
                     }
 
                     // Add directory arc between each text node...
-                    if ((stringTreeNodePath.Length != 0) && (!m_stringNodePath.EndsWith(@"\")))
+                    if ((stringTreeNodePath.Length != 0) && (!m_stringNodePath.EndsWith(@"\")) && (!m_stringNodePath.EndsWith("/")))
                     {
                         stringTreeNodePath = @"\" + stringTreeNodePath;
                     }

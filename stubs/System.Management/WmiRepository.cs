@@ -125,15 +125,27 @@ namespace System.Management
         static string TypeName(object value) { int i = Array.IndexOf(s_clr, value.GetType()); return i < 0 ? "string" : s_types[i]; }
     }
 
-    // WQL over the repository: SELECT props|* FROM Class [WHERE p = 'v' [AND q = 3 ...]] and
-    // SELECT * FROM Meta_Class WHERE __Class = 'X'. Values compare case-insensitively, as WMI's strings do.
+    // WQL over the repository: SELECT props|* FROM Class [WHERE p = 'v' [AND q = 3 ...]],
+    // SELECT * FROM Meta_Class WHERE __Class = 'X' and ASSOCIATORS OF (below). Values compare case-insensitively, as WMI's strings do.
     static class WmiQuery
     {
         static readonly Regex s_select = new Regex(@"^\s*SELECT\s+(?<props>.+?)\s+FROM\s+(?<cls>\w+)(?:\s+WHERE\s+(?<where>.+?))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         static readonly Regex s_cond = new Regex(@"\G\s*(?:AND\s+)?(?<p>\w+)\s*=\s*(?:'(?<v>(?:[^'\\]|\\.)*)'|""(?<v>(?:[^""\\]|\\.)*)""|(?<v>[\w.+-]+))\s*", RegexOptions.IgnoreCase);
 
+        // ASSOCIATORS OF {Class.Key='v'} WHERE ResultClass = R: the R instances whose property named Class holds v
+        // (e.g. a Win32_DiskPartition with <P N="Win32_LogicalDisk">E:</P>); v is taken as written or unescaped.
+        static readonly Regex s_assoc = new Regex(@"^\s*ASSOCIATORS\s+OF\s+\{(?<cls>\w+)\.\w+\s*=\s*'(?<v>(?:[^'\\]|\\.)*)'\s*\}\s+WHERE\s+ResultClass\s*=\s*(?<r>\w+)\s*$", RegexOptions.IgnoreCase);
+
         internal static List<ManagementBaseObject> Run(ManagementScope scope, string query)
         {
+            Match a = s_assoc.Match(query ?? "");
+            if (a.Success)
+            {
+                string v = a.Groups["v"].Value, source = a.Groups["cls"].Value, r = a.Groups["r"].Value;
+                if (!WmiRepository.ClassExists(scope.Namespace, r)) throw new ManagementException(ManagementStatus.InvalidClass, "Invalid class ");
+                return Instances(scope, r).Where(i => i.TryGetValue(source, out object s) && s is string t && (string.Equals(t, v, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(t, Regex.Replace(v, @"\\(.)", "$1"), StringComparison.OrdinalIgnoreCase))).Select(i => (ManagementBaseObject)new ManagementObject(scope, r, i)).ToList();
+            }
             Match m = s_select.Match(query ?? "");
             var conds = new List<KeyValuePair<string, string>>();
             int end = 0;

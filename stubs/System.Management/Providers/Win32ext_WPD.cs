@@ -1,7 +1,7 @@
 // Part of the WMI stand-in (see Management.cs): the product's portable-device provider, root\CIMV2 Win32ext_WPD.
 // A portable device is a folder <namespace>/Win32ext_WPD/<friendly name>/ of the repository: its subfolders are the
 // device's storages (e.g. "Internal Storage") holding the device's folders and files; its properties file
-// device.xml holds one instance in the repository format (strId, strManufacturer, strDisk1Name,
+// device.xml holds one instance in the repository format (strId, strSerialNumber, strManufacturer, strDisk1Name,
 // strDisk1Description, strDisk1SerialNumber, strDisk1ObjectId, strDisk2…; strFriendlyName is the folder's
 // name; the class's other properties are null when absent). Each device folder is one Win32ext_WPD instance.
 using System.Collections.Generic;
@@ -14,7 +14,7 @@ namespace System.Management.Providers
     {
         public const string Namespace = @"root\CIMV2";
 
-        static readonly string[] s_properties = { "strId", "strFriendlyName", "strManufacturer", "strDisk1Name", "strDisk1Description",
+        static readonly string[] s_properties = { "strId", "strSerialNumber", "strFriendlyName", "strManufacturer", "strDisk1Name", "strDisk1Description",
             "strDisk1SerialNumber", "strDisk1ObjectId", "strDisk2Name", "strDisk2Description", "strDisk2SerialNumber", "strDisk2ObjectId" };
 
         // The device folder of the device with this friendly name (case-insensitive), null when not connected.
