@@ -46,14 +46,15 @@ namespace secRMMSafeCopy
                 return;
             }
 
-            TreeNode treeNodeDrives = treeView1.Nodes.Add("Drives");
-            m_TreeNodePopulator.FillLocalDrives(treeNodeDrives);
-            treeNodeDrives.Expand();
-
+            // The policy (allowed directories and file extensions, removable drives) is read before the drives are filled.
             if (!FillRemovableMedia())
             {
                 return;
             }
+
+            TreeNode treeNodeDrives = treeView1.Nodes.Add("Drives");
+            m_TreeNodePopulator.FillLocalDrives(treeNodeDrives);
+            treeNodeDrives.Expand();
 
             if (m_TreeNodePopulator.boolPreApproveSafeCopy)
             {
@@ -225,6 +226,12 @@ namespace secRMMSafeCopy
 
         private void contextMenuStrip1_Opening(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            // The node under the mouse (Mono opens the menu before NodeMouseClick).
+            TreeView treeViewSource = contextMenuStrip1.SourceControl as TreeView;
+            if (treeViewSource != null)
+            {
+                m_TreeNodeOfContextMenu = treeViewSource.GetNodeAt(treeViewSource.PointToClient(Cursor.Position));
+            }
             TreeNode treeNode = m_TreeNodeOfContextMenu;
             if (treeNode == null || treeNode.TreeView != contextMenuStrip1.SourceControl)
             {

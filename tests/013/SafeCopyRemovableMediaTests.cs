@@ -28,7 +28,7 @@ namespace Tests.SafeCopy013
             Directory.CreateDirectory(Path.Combine(Storage, "DCIM"));
             Directory.CreateDirectory(Path.Combine(cimv2, "Win32ext_WPD/Other Phone/Internal Storage"));
             Directory.CreateDirectory(Path.Combine(cimv2, "secRMMSafeCopyWMIProvider"));
-            File.WriteAllText(Path.Combine(cimv2, "secRMMSafeCopyWMIProvider/Default.xml"), "<SafeCopy><AllowedSerialNumbers>R58M001;1A2B</AllowedSerialNumbers>" +
+            File.WriteAllText(Path.Combine(cimv2, "secRMMSafeCopyWMIProvider/Default.xml"), "<SafeCopy><AllowedDirectories>" + m_local + "</AllowedDirectories><AllowedSerialNumbers>R58M001;1A2B</AllowedSerialNumbers>" +
                 "<AllowedFileExtensions>.txt;.jpg</AllowedFileExtensions><Devices>E:;Internal Storage" + PhoneId + ";Internal Storage\\\\?\\usb#vid_04e8&amp;pid_6860#X9</Devices></SafeCopy>");
             File.WriteAllText(Path.Combine(Storage, "../device.xml"), Instance("strId", PhoneId, "strSerialNumber", "R58M001", "strManufacturer", "Apple Inc.",
                 "strDisk1Name", "Internal Storage", "Model", "iPhone 15"));
@@ -142,12 +142,13 @@ namespace Tests.SafeCopy013
             nodes.Cast<TreeNode>().SelectMany(n => new[] { n.Text }.Concat(Texts(n.Nodes).Select(t => n.Text + "/" + t))).ToArray();
 
         [Fact]
-        public void BrowseShowsTheAllowedDevicesWithoutTheTrackerFile()
+        public void BrowseShowsWhatThePolicyAllowsWithoutTheTrackerFile()
         {
-            string[] tree = null;
+            string[] tree = null, local = null;
             string reason = null;
             RunForm1(form =>
             {
+                local = Node(form.treeView1, "/").Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
                 Node(form.treeView2, "My Phone", "Internal Storage", "DCIM").Expand();
                 tree = Texts(form.treeView2.Nodes);
                 object populator = typeof(Form1).GetField("m_TreeNodePopulator", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
@@ -155,6 +156,7 @@ namespace Tests.SafeCopy013
             });
 
             Assert.Empty(m_seen);
+            Assert.Equal(new[] { Local(m_local)[1] }, local);    // only the way to AllowedDirectories
             Assert.Equal(new[] { "Removable Media", "Removable Media/E: (SanDisk Cruzer)", "Removable Media/My Phone", "Removable Media/My Phone/Internal Storage",
                 "Removable Media/My Phone/Internal Storage/DCIM", "Removable Media/My Phone/Internal Storage/DCIM/a.jpg" }, tree);
             Assert.Equal(@"Device Internal Storage\\?\usb#vid_04e8&pid_6860#X9 is not in AllowedSerialNumbers", reason);
@@ -172,6 +174,7 @@ namespace Tests.SafeCopy013
                 File.WriteAllText(Path.Combine(Storage, "DCIM/a.txt"), "old");
                 Menu(form, Node(form.treeView1, Local(m_local + "/a.txt")), "toolStripMenuItemCopy");
                 // b.exe is not in the tree (AllowedFileExtensions): copied as the Copy menu copies a file.
+                Assert.Null(Node(form.treeView1, Local(m_local + "/b.exe")));
                 var copy = new ActionCopy(1, form);
                 copy.AddFile(Path.Combine(m_local, "b.exe"), 3, false, null);
                 new FormCopyOperation(copy, @"My Phone\Internal Storage\DCIM", true, false, true, false).ShowDialog(form);
