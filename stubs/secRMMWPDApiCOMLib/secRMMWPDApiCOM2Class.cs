@@ -56,7 +56,7 @@ namespace secRMMWPDApiCOMLib.Interop
             string dir = Object(device, path);
             if (dir == null || !Directory.Exists(dir)) return "";
             int t = Convert.ToInt32(type);
-            // The name after the last '/' (Path.GetFileName under MONO_IOMAP would also cut at a '\\' in it).
+            // The name after the last '/' (Path.GetFileName under MONO_IOMAP would also cut at a backslash in it).
             Func<string, string, string> entry = (e, kind) => e.Substring(e.LastIndexOf('/') + 1) + "@" + path + "\\" + e.Substring(e.LastIndexOf('/') + 1) + "@" + kind;
             return string.Join("~", (t == 2 ? new string[0] : Directory.GetDirectories(dir).Select(e => entry(e, "DIR")))
                 .Concat(t == 1 ? new string[0] : Directory.GetFiles(dir).Select(e => entry(e, "FILE"))));
