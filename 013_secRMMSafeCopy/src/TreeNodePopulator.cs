@@ -870,6 +870,8 @@ namespace secRMMSafeCopy
                                         {
                                             m_structTreeNodeTag.m_boolIsDevice = true;
                                             m_structTreeNodeTag.m_stringDeviceId = stringWPDParentSerialNumberKey;
+                                            // The logical disk of a CD/DVD/Blu-ray drive is a "CD-ROM Disc".
+                                            m_structTreeNodeTag.m_boolIsCdDvd = (stringDescription == "CD-ROM Disc");
                                         }
 
                                         // Both WPD storage objects and removable disks are flagged
@@ -1100,6 +1102,8 @@ namespace secRMMSafeCopy
                         boolGotSomeInfo = false;
 
                         object objectDescription = m_ManagementObject["Description"];
+                        // Also for a disk without a volume serial number, such as a blank CD.
+                        stringDescription_out = objectDescription as string;
                         object objectVolumeSerialNumber = m_ManagementObject["VolumeSerialNumber"];
                         if (objectVolumeSerialNumber != null)
                         {
@@ -2186,7 +2190,7 @@ namespace secRMMSafeCopy
                     }
 
                     // Add directory arc between each text node...
-                    if ((stringTreeNodePath.Length != 0) && (!m_stringNodePath.EndsWith(@"\")))
+                    if ((stringTreeNodePath.Length != 0) && (!m_stringNodePath.EndsWith(@"\")) && (!m_stringNodePath.EndsWith("/")))
                     {
                         stringTreeNodePath = @"\" + stringTreeNodePath;
                     }
