@@ -26,6 +26,7 @@ namespace Tests.SafeCopy013
         {
             Directory.SetCurrentDirectory(cwd);
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", null);
+            FormPreApproval.m_stringRequireApprovalForCopyOperations = null;   // no approval asked of later tests
             Directory.Delete(dir, true);
         }
 
