@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -21,6 +23,20 @@ namespace Tests
 
         public static string Exe(string folder, string name) =>
             Path.Combine(Root, folder, "bin", "Debug", "net48", name);
+
+        // The window thread as Program.Main's Application.Run has it: a BackgroundWorker started on it reports back to
+        // it. xunit puts its own synchronization context on the test's thread (progress would go to the thread pool),
+        // and Mono's WinForms context posts to the one thread that first made it, wherever the test runs.
+        public static void WindowsFormsThread() => SynchronizationContext.SetSynchronizationContext(new WindowThreadContext());
+
+        sealed class WindowThreadContext : SynchronizationContext
+        {
+            readonly Control control = new Control();
+            public WindowThreadContext() { control.CreateControl(); }
+            public override void Post(SendOrPostCallback d, object state) => control.BeginInvoke(d, state);
+            public override void Send(SendOrPostCallback d, object state) => control.Invoke(d, state);
+            public override SynchronizationContext CreateCopy() => this;
+        }
 
         public static string TempDir()
         {

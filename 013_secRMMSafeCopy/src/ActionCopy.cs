@@ -1237,7 +1237,8 @@ namespace secRMMSafeCopy
             bool boolReturn = true;
 
             string stringNewTarget = CopyObject_in.stringTargetObjectName;
-            string stringPathSeparator = GetPathSeparatorFromCompletePath(CopyObject_in.stringObjectName);
+            // The target is a logical disk path: joined with the system's separator ('\' on Windows).
+            string stringPathSeparator = Path.DirectorySeparatorChar.ToString();
 
             // Get the last directory name from the string
             string stringLastDirName = GetLastDirectoryNameFromCompletePath(CopyObject_in.stringObjectName);

@@ -2151,6 +2151,7 @@ namespace secRMMSafeCopy
             {
                 TreeNode treeNode = TreeNode_in;
                 stringTreeNodePath = "";
+                string stringDirectoryArc = @"\";
                 // Level-0 nodes are the top category nodes and are not part of the disk path.
                 while ((treeNode != null) && (treeNode.Level != 0))
                 {
@@ -2178,6 +2179,9 @@ namespace secRMMSafeCopy
                                     {
                                         m_stringNodePath = m_TreeNodeTag.m_stringDeviceId;
                                         boolUseStringDeviceId = true;
+                                        // A logical disk's path is joined with the system's separator ('\' on Windows).
+                                        stringDirectoryArc = Path.DirectorySeparatorChar.ToString();
+                                        stringTreeNodePath = stringTreeNodePath.Replace('\\', Path.DirectorySeparatorChar);
                                     }
                                 }
                             }
@@ -2192,7 +2196,7 @@ namespace secRMMSafeCopy
                     // Add directory arc between each text node...
                     if ((stringTreeNodePath.Length != 0) && (!m_stringNodePath.EndsWith(@"\")) && (!m_stringNodePath.EndsWith("/")))
                     {
-                        stringTreeNodePath = @"\" + stringTreeNodePath;
+                        stringTreeNodePath = stringDirectoryArc + stringTreeNodePath;
                     }
                     stringTreeNodePath = m_stringNodePath + stringTreeNodePath;
                     treeNode = treeNode.Parent;

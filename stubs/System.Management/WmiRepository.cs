@@ -62,12 +62,15 @@ namespace System.Management
             return dir == null ? null : Directory.GetFiles(dir, "*.xml").FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), className, StringComparison.OrdinalIgnoreCase));
         }
 
-        // A class is there when its file is, or when its provider declares this namespace (const string Namespace).
+        // A class is there when its file is, or when its provider declares this namespace (const string Namespace) and,
+        // for a provider that keeps its state in a folder of its name (StateFolder), that folder is there.
         public static bool ClassExists(string ns, string className)
         {
             if (ClassFile(ns, className) != null) return true;
-            var f = ProviderType(className)?.GetField("Namespace");
-            return f != null && NamespaceFolder(ns) != null && string.Equals((string)f.GetValue(null), NormalizeNamespace(ns), StringComparison.OrdinalIgnoreCase);
+            Type provider = ProviderType(className);
+            var f = provider?.GetField("Namespace");
+            return f != null && NamespaceFolder(provider.GetMethod("StateFolder") == null ? ns : ns + @"\" + provider.Name) != null
+                && string.Equals((string)f.GetValue(null), NormalizeNamespace(ns), StringComparison.OrdinalIgnoreCase);
         }
 
         public static Type ProviderType(string className) =>

@@ -64,6 +64,7 @@ namespace Tests.SafeCopy013
         // Runs the action in a window's message loop; answers each message box, returning their texts.
         static List<string> WithMessageBoxes(Action action)
         {
+            Run.WindowsFormsThread();
             var messages = new List<string>();
             var form = new Form { ShowInTaskbar = false };
             var timer = new Timer { Interval = 100 };
@@ -151,6 +152,7 @@ namespace Tests.SafeCopy013
         public void TheWizardOnACdNodeOfTheRepositoryBurnsTheDiscAndWritesTheReport()
         {
             Drive(700 * 1024 * 1024);
+            Run.WindowsFormsThread();
             var form = new Form1();
             var messages = new List<string>();
             string[] reports = null, tree = null;

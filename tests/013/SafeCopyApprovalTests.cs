@@ -69,6 +69,7 @@ namespace Tests.SafeCopy013
         // thread (Form1's Load may be waiting in the approval dialog); then closes what is open.
         static void RunForm1(Action<Form1> script)
         {
+            Run.WindowsFormsThread();
             s_ui = new Control();
             s_ui.CreateControl();
             var form = new Form1();

@@ -58,6 +58,7 @@ namespace Tests.SafeCopy013
         // the new folder's name "Raw", overwrite prompts Skip) and what they showed is kept in m_seen.
         void RunForm1(Action<Form1> act)
         {
+            Run.WindowsFormsThread();
             var form = new Form1();
             bool done = false;
             Exception error = null;
@@ -223,6 +224,41 @@ namespace Tests.SafeCopy013
             string log = File.ReadAllText(Path.Combine(m_repo, "root/CIMV2/secRMMSafeCopyWMIProvider/EventLog.txt"));
             Assert.Contains(@"806: Removable Media File  My Phone\Internal Storage\DCIM\a.jpg deleted", log);
             Assert.DoesNotContain("secRMMDeviceTracker.bin deleted", log);
+        }
+
+        [Fact]
+        public void BrowsesCopiesFromDeletesOnAndCopiesAFolderToAUsbDrive()
+        {
+            Directory.CreateDirectory("E:/reports");
+            Directory.CreateDirectory(Path.Combine(m_local, "docs"));
+            File.WriteAllText("E:/reports/q1.txt", "quarter");
+            File.WriteAllText("E:/readme.txt", "read me");
+            File.WriteAllText(Path.Combine(m_local, "docs/a.txt"), "a");
+            File.WriteAllText(Path.Combine(m_local, "docs/b.txt"), "b");
+            try
+            {
+                string[] reports = null;
+                RunForm1(form =>
+                {
+                    TreeNode q1 = Node(form.treeView2, "E: (SanDisk Cruzer)", "reports", "q1.txt");
+                    reports = q1?.Parent.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+                    form.treeView1.SelectedNode = Node(form.treeView1, Local(m_local));
+                    Menu(form, q1, "toolStripMenuItemCopy");
+                    Menu(form, Node(form.treeView2, "E: (SanDisk Cruzer)", "readme.txt"), "toolStripMenuItemCopy");
+                    Menu(form, Node(form.treeView2, "E: (SanDisk Cruzer)", "readme.txt"), "toolStripMenuItemDelete");
+                    form.treeView2.SelectedNode = Node(form.treeView2, "E: (SanDisk Cruzer)");
+                    Menu(form, Node(form.treeView1, Local(m_local + "/docs")), "toolStripMenuItemCopy");
+                });
+
+                Assert.Equal(new[] { "q1.txt" }, reports);
+                Assert.Equal("quarter", File.ReadAllText(Path.Combine(m_local, "q1.txt")));
+                Assert.Equal("read me", File.ReadAllText(Path.Combine(m_local, "readme.txt")));
+                Assert.False(File.Exists("E:/readme.txt"));
+                Assert.Contains("806: Removable Media File  E:/readme.txt deleted", File.ReadAllText(Path.Combine(m_repo, "root/CIMV2/secRMMSafeCopyWMIProvider/EventLog.txt")));
+                Assert.Equal("a", File.ReadAllText("E:/docs/a.txt"));
+                Assert.Equal("b", File.ReadAllText("E:/docs/b.txt"));
+            }
+            finally { Directory.Delete("E:", true); }
         }
 
         [Fact]

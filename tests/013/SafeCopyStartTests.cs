@@ -43,6 +43,7 @@ namespace Tests.SafeCopy013
         // Runs Form1; answers each message box (keeping its text); once the window is up, reads it and closes it.
         static (string[] Tree1, string[] Tree2, string Status, List<string> Messages, bool ClosedItself) RunForm1()
         {
+            Run.WindowsFormsThread();
             var messages = new List<string>();
             var form = new Form1();
             string[] tree1 = null, tree2 = null;
@@ -102,6 +103,17 @@ namespace Tests.SafeCopy013
             r = RunForm1();
             Assert.True(r.ClosedItself);
             Assert.Equal(new[] { "secRMM is not installed on this computer." }, r.Messages);
+
+            // Windows without secRMM: the repository holds the drives but not the SafeCopy provider's folder.
+            string bare = Run.TempDir();
+            s_dirs.Add(bare);
+            Directory.CreateDirectory(Path.Combine(bare, "root", "CIMV2"));
+            File.WriteAllText(Path.Combine(bare, "root", "CIMV2", "Win32_LogicalDisk.xml"), "<Instances><Instance><P N=\"DeviceID\">E:</P></Instance></Instances>");
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", bare);
+            r = RunForm1();
+            Assert.True(r.ClosedItself);
+            Assert.Equal(new[] { "secRMM is not installed on this computer." }, r.Messages);
+            Assert.False(Directory.Exists(Path.Combine(bare, "root", "CIMV2", "secRMMSafeCopyWMIProvider")));
         }
 
         [Theory]

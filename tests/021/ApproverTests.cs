@@ -70,6 +70,9 @@ namespace Tests.Approver
             public void Dispose()
             {
                 Form.Invoke((Action)Form.Close);
+                // Mono may leave the program's message loop running after a message box: no window thread may stay
+                // behind, taking the X events of the windows of later tests.
+                if (!thread.Join(3000)) thread.Abort();
                 thread.Join(10000);
             }
         }

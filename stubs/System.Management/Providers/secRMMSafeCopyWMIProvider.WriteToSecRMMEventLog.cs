@@ -20,7 +20,6 @@ namespace System.Management.Providers
         {
             string dir = StateFolder(call);
             if (dir == null) return;
-            Directory.CreateDirectory(dir);
             File.AppendAllText(Path.Combine(dir, "EventLog.txt"), messageId + ": " + text.TrimEnd() + Environment.NewLine);
         }
     }

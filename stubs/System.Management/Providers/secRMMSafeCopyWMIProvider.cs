@@ -25,11 +25,11 @@ namespace System.Management.Providers
                 : ((Func<string[], ProviderCall, string>)Delegate.CreateDelegate(typeof(Func<string[], ProviderCall, string>), handler))(fields, call);
         }
 
-        // <namespace>/secRMMSafeCopyWMIProvider/, where the provider keeps its state (null without a repository).
+        // <namespace>/secRMMSafeCopyWMIProvider/, where the provider keeps its state (null when it isn't there: the
+        // class exists only with its folder, as the product's exists only where it is installed).
         public static string StateFolder(ProviderCall call)
         {
-            string ns = WmiRepository.NamespaceFolder(call.Namespace);
-            return ns == null ? null : Path.Combine(ns, "secRMMSafeCopyWMIProvider");
+            return WmiRepository.NamespaceFolder(call.Namespace + @"\secRMMSafeCopyWMIProvider");
         }
 
         // GetRemovableMediaDevices~<SID> -> the user's policy XML: StateFolder/<SID>.xml, else the machine's
