@@ -26,10 +26,14 @@ namespace installedApps
                 {
                     fConnected = false;
                 }
+                else
+                {
+                    // The pairing failed: its error is printed and no list is requested.
+                    System.Console.WriteLine(stringResultInfo);
+                }
             }
             // Reached when no PIN is required, output is redirected, or the PIN step returned
-            // nothing; an empty result is passed on as "not connected" so the app list is still
-            // requested.
+            // nothing (paired); the app list is then requested.
             if (!fConnected)
             {
                 stringResultInfo = secRMMDevicePortalServer.GetInstalledApps();

@@ -25,11 +25,15 @@ namespace deviceinfo
             {
                 response = ConnectToDevice(device, serverConnection);
                 // An empty response from ConnectToDevice counts as a successful connection, so
-                // properties are fetched. A non-empty response, or skipping the prompt by entering
-                // an empty PIN, leaves the flag set and nothing is printed.
+                // properties are fetched. A non-empty response is the pairing's error: it is
+                // printed and the flag stays set.
                 if (String.IsNullOrEmpty(response))
                 {
                     securityPinRequired = false;
+                }
+                else
+                {
+                    Console.WriteLine(response);
                 }
             }
 

@@ -28,7 +28,8 @@ namespace secRMMDevicePortal
             m_stringServerResponse = this.HttpPostExpect200(m_stringRequestURI, null);
             // save persistent data
             m_secRMMDevicePortalPersistentData.SavePersistentData(m_stringRequestURI, this.CookieContainer);
-            return m_stringServerResponse;
+            // The reply is empty when paired; a failed pairing answers its error.
+            return String.IsNullOrEmpty(m_stringErrorMessage) ? m_stringServerResponse : m_stringErrorMessage;
         }
    }
 }

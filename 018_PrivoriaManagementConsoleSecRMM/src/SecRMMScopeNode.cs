@@ -20,6 +20,11 @@ namespace Privoria.ManagementConsole.SecRMM
         internal SecRMMPropertiesBaseDataSource SecRMMDataSource { get { return m_SecRMMDataSource; } }
 
         /// <summary>
+        /// Raised when the node's own actions changed the settings, so the list view shows them again.
+        /// </summary>
+        internal event System.Action SettingsChanged;
+
+        /// <summary>
         /// Returns whether the console user may manage the settings: only an administrator may.
         /// </summary>
         public bool InitializeSecRMM(SnapIn snapIn_in)
@@ -79,8 +84,10 @@ namespace Privoria.ManagementConsole.SecRMM
             {
                 case "ToggleFreeware":
                     m_SecRMMDataSource.ToggleLicenseTypeFreeware();
+                    m_SecRMMDataSource.GetSecRMMProperties();
                     ProcessLicenseType();
                     EnableActions();
+                    SettingsChanged?.Invoke();
                     break;
                 case "TestSNMPTrap":
                     m_SecRMMDataSource.TestSNMPTrap("secRMM SNMP test trap");
@@ -143,6 +150,7 @@ namespace Privoria.ManagementConsole.SecRMM
         {
             Columns[0].Title = "Setting";
             Columns.Add(new MmcListViewColumn("Value", 300));
+            SecRMMNode.SettingsChanged += Refresh;
             Refresh();
         }
 

@@ -31,6 +31,8 @@ namespace MmcHost
             {
                 view.Select(view.ResultNodes.FirstOrDefault(r => r.DisplayName == args[run + 1]));
                 Action action = Actions().First(a => a.DisplayName == args[run + 2]);
+                // MMC runs no disabled action.
+                if (!action.Enabled) { Console.WriteLine("The action " + action.DisplayName + " is disabled."); return 1; }
                 if (args.Length > run + 3) AnswerNextDialog(args[run + 3]);
                 RunAction(action);
             }

@@ -19,9 +19,10 @@ namespace Tests
                     var server = new secRMMDevicePortalServer();
                     Assert.True(server.IsSecurityPinRequired(DevicePortalStandIn.Host));
                     Assert.Equal("", server.GetInstalledApps());
-                    server.ConnectToDevice(DevicePortalStandIn.Host, "000000", true);
+                    // A wrong PIN answers the portal's refusal (the tools print it); the right one answers nothing.
+                    Assert.Contains("(401) Unauthorized", server.ConnectToDevice(DevicePortalStandIn.Host, "000000", true));
                     Assert.False(File.Exists(cookieFile));
-                    server.ConnectToDevice(DevicePortalStandIn.Host, "4KX9QZ", true);
+                    Assert.Equal("", server.ConnectToDevice(DevicePortalStandIn.Host, "4KX9QZ", true));
                     Assert.Equal(2, File.ReadAllLines(cookieFile).Length);
                     var again = new secRMMDevicePortalServer();
                     Assert.False(again.IsSecurityPinRequired(DevicePortalStandIn.Host));

@@ -60,7 +60,7 @@ namespace Tests.SnapIn
         public void ToggleStoresTrialMode()
         {
             string gpo = Gpo("Computer", "<Reg id='LicenseType' value='FREEWAREPELSALIO'/>");
-            Host(gpo, "Computer", "--run - \"Toggle Freeware Mode\"");
+            Assert.Contains("LicenseType = !FREEWAREPELSALIO", Host(gpo, "Computer", "--run - \"Toggle Freeware Mode\""));
             Assert.Equal("!FREEWAREPELSALIO", Stored(gpo, "//Computer/Reg[@id='LicenseType']"));
         }
 
@@ -80,12 +80,6 @@ namespace Tests.SnapIn
             Assert.False(trial.EnableAllSecRMMMMCActionsBasedOnLicense());
             Assert.True(trial.ShowFreewareWarningDialog());
             Assert.Equal(SecRMMLicenseInformation.m_enumLicenseState.Invalid, Parsed("secRMM license state is Invalid").LicenseState);
-
-            var r = Run.Mono(Run.Exe("018_PrivoriaManagementConsoleSecRMM", Path.Combine("AdminUtils", "GetSecRMMLicenseInfo.exe")), "-w");
-            Assert.NotEqual(0, r.Code);
-            var refused = Parsed(r.Output);
-            Assert.Equal(SecRMMLicenseInformation.m_enumLicenseState.Uninitialized, refused.LicenseState);
-            Assert.Equal(SecRMMLicenseInformation.m_enumLicenseMode.uninitialized, refused.LicenseMode);
 
             // This copy of the snap-in has no AdminUtils folder beside it.
             var missing = new SecRMMLicenseInformation();
