@@ -25,9 +25,13 @@ namespace Tests
             Path.Combine(Root, folder, "bin", "Debug", "net48", name);
 
         // The window thread as Program.Main's Application.Run has it: a BackgroundWorker started on it reports back to
-        // it. xunit puts its own synchronization context on the test's thread (progress would go to the thread pool),
-        // and Mono's WinForms context posts to the one thread that first made it, wherever the test runs.
-        public static void WindowsFormsThread() => SynchronizationContext.SetSynchronizationContext(new WindowThreadContext());
+        // it. Mono's WinForms context, which each new control puts in place, posts to the thread of the process's first
+        // control, which may be another test's window thread; this context posts to the thread that made it.
+        public static void WindowsFormsThread()
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new WindowThreadContext());
+        }
 
         sealed class WindowThreadContext : SynchronizationContext
         {
