@@ -84,7 +84,6 @@ namespace Privoria.ManagementConsole.SecRMM
             {
                 case "ToggleFreeware":
                     m_SecRMMDataSource.ToggleLicenseTypeFreeware();
-                    m_SecRMMDataSource.GetSecRMMProperties();
                     ProcessLicenseType();
                     EnableActions();
                     SettingsChanged?.Invoke();
