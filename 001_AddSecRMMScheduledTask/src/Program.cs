@@ -586,12 +586,16 @@ namespace AddSecRMMScheduledTask
 
                 stringSubscriptionLastLogon += "<Query Id='0' Path='Security'>";
                 stringSubscriptionLastLogon += "<Select Path='Security'>";
-                // 4778 is a reconnect to an existing session, so this trigger also fires when a
-                // remote desktop session is resumed, not only on a fresh logon.
-                stringSubscriptionLastLogon += "*[System[(EventID = 4624 or EventID = 4778 or EventID = 528)]]";
+                stringSubscriptionLastLogon += "*[System[(EventID = 4624 or EventID = 528)]]";
                 stringSubscriptionLastLogon += " and ";
                 stringSubscriptionLastLogon += "*[EventData[Data[@Name='LogonType'] and (Data='2' or Data='10' or Data='11')]]";
 
+                stringSubscriptionLastLogon += "</Select>";
+
+                stringSubscriptionLastLogon += "<Select Path='Security'>";
+                // 4778 is a reconnect to an existing session, so this trigger also fires when a
+                // remote desktop session is resumed, not only on a fresh logon.
+                stringSubscriptionLastLogon += "*[System[(EventID = 4778)]]";
                 stringSubscriptionLastLogon += "</Select>";
 
                 stringSubscriptionLastLogon += "</Query>";
