@@ -50,7 +50,7 @@ namespace ListAppleAppProperties
                 if ( File.Exists(FileIn) )
                 {
                     string PlistIn = @"Info.plist";
-                    using (var InputFile = new FileStream(FileIn, FileMode.Open))
+                    using (var InputFile = new FileStream(FileIn, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     using (var Archive = new ZipArchive(InputFile))
                         foreach (var Entry in Archive.Entries)
                             if ( Entry.Name.Replace("\"", "") == PlistIn ) { Process(Entry); break; }
