@@ -25,9 +25,8 @@ namespace secRMMDevicePortal
             m_stringHTTPMethod = @"DELETE";
             m_stringHostName = stringHostName_in;
             m_stringPackagePartialName = stringPackageFullName_in;
-            // Unlike the other requests, this address ignores the protocol and host given and
-            // always points at the local machine on port 10443 over https.
-            m_stringRequestURI = string.Format(@"{0}://{1}{2}", @"https", @"127.0.0.1:10443", m_stringUniqueRequestURI);
+            // Like the other requests, this address uses the protocol and host given.
+            m_stringRequestURI = string.Format(@"{0}://{1}{2}", m_stringHTTPProtocol, m_stringHostName, m_stringUniqueRequestURI);
         }
         #endregion
         #region Implementation of secRMMDevicePortalServerInterface
