@@ -296,7 +296,7 @@ namespace secRMMDevicePortal
                     m_stringErrorMessage = "";
                 if (webException.Response != null)
                     m_stringErrorMessage += (new StreamReader(webException.Response.GetResponseStream())).ReadToEnd().ToString();
-                System.Diagnostics.Trace.WriteLine(String.Format("secRMMDevicePortal: HttpDeleteExpect200 WebException:" + m_stringErrorMessage));
+                System.Diagnostics.Trace.WriteLine(String.Format("secRMMDevicePortal: HttpDeleteExpect200 WebException:{0}", m_stringErrorMessage));
             }
             // operation is complete
             return stringPayload;
