@@ -70,10 +70,10 @@ namespace secRMMGetAzureVC.AzureActiveDirectoryVerifiableCredentials
                 //create web request payload
                 string stringJsonPayload = GetJsonRequestPayload(stringTemplateFileName_in);
                 Log(string.Format("Sending\n{0}\nto URL\n{1}", stringJsonPayload, stringURL));
-                // ASCII encoding turns any non-ASCII character in the filled template, such as an
-                // accented user name, into '?'. ContentLength below must match this byte count,
+                // UTF-8 encoding keeps any non-ASCII character in the filled template, such as an
+                // accented user name. ContentLength below must match this byte count,
                 // not the string length.
-                byte[] byteArray = System.Text.Encoding.ASCII.GetBytes(stringJsonPayload);
+                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(stringJsonPayload);
                 httpWebRequest.ContentType = "application/json";
                 httpWebRequest.ContentLength = byteArray.Length;
 
@@ -257,10 +257,12 @@ namespace secRMMGetAzureVC.AzureActiveDirectoryVerifiableCredentials
             // empty group gives an empty stream and the Bitmap constructor throws.
             using (System.IO.MemoryStream memory = new System.IO.MemoryStream(Convert.FromBase64String(Regex.Match(m_VerifiableCredentialsGetQrCodeResponse.qrCode, "data:image/(?<type>.+?),(?<data>.+)").Groups["data"].Value)))
             {
-                // The Bitmap is created from a stream disposed right after. GDI+ may need its
-                // source stream for the image's lifetime, so only the immediate Save in
-                // GetQrCodeBitmapImage follows.
-                bitmap = new Bitmap(memory);
+                // GDI+ may need a source stream for the image's lifetime, so the decoded image
+                // is copied into a Bitmap that does not depend on the stream disposed right after.
+                using (Bitmap bitmapSource = new Bitmap(memory))
+                {
+                    bitmap = new Bitmap(bitmapSource);
+                }
             }
             return bitmap;
         }
