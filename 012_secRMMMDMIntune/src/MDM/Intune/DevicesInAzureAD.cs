@@ -53,8 +53,14 @@ namespace secRMMMDMIntune.MDM.Intune
                     string stringResponse = streamReader.ReadToEnd();
                     var ms = new MemoryStream(Encoding.UTF8.GetBytes(stringResponse));
                     result = (AzureADDevices)new DataContractJsonSerializer(typeof(AzureADDevices)).ReadObject(ms);
-                    // Only the first page of results is read; any next-page link in the response
-                    // is never requested.
+                    // Every next-page link in the response is followed so all devices are read.
+                    string stringNextLink = result.ODataNextLink;
+                    while (!string.IsNullOrEmpty(stringNextLink))
+                    {
+                        AzureADDevices azureADDevicesPage = GetAzureADDevicesPage(stringAADAuthToken, stringNextLink);
+                        result.value.AddRange(azureADDevicesPage.value);
+                        stringNextLink = azureADDevicesPage.ODataNextLink;
+                    }
                     foreach (AzureADDevice AzureADDevice in result.value)
                     {
                         AzureADDeviceExtensionSecRMM AzureADDeviceExtensionSecRMM = GetAzureADDeviceExtensionForDeviceSecRMM(stringAADAuthToken, AzureADDevice.id);
@@ -93,6 +99,19 @@ namespace secRMMMDMIntune.MDM.Intune
             // On any failure this is null, or holds devices enriched only up to the point of
             // failure; the caller tells the two apart through m_stringErrorMessage.
             return result;
+        }
+
+        private static AzureADDevices GetAzureADDevicesPage(string stringAADAuthToken_in, string stringPageURI_in)
+        {
+            HttpWebRequest httpWebRequestPage = (HttpWebRequest)WebRequest.Create(stringPageURI_in);
+            httpWebRequestPage.Method = "GET";
+            httpWebRequestPage.Headers.Add("Authorization", string.Format(CultureInfo.InvariantCulture, "Bearer {0}", stringAADAuthToken_in));
+            using (HttpWebResponse httpWebResponsePage = (HttpWebResponse)httpWebRequestPage.GetResponse())
+            using (var streamReader = new StreamReader(httpWebResponsePage.GetResponseStream()))
+            {
+                var ms = new MemoryStream(Encoding.UTF8.GetBytes(streamReader.ReadToEnd()));
+                return (AzureADDevices)new DataContractJsonSerializer(typeof(AzureADDevices)).ReadObject(ms);
+            }
         }
         /// <summary>
         /// Reads this program's open extension from one device. A device without it yields an HTTP
@@ -289,6 +308,9 @@ namespace secRMMMDMIntune.MDM.Intune
         {
             [System.Runtime.Serialization.DataMember]
             public List<AzureADDevice> value;
+
+            [System.Runtime.Serialization.DataMember(Name = "@odata.nextLink")]
+            public string ODataNextLink { get; set; }
 
             [System.Runtime.Serialization.DataMember]
             public string ODataContext { get; set; }
