@@ -741,8 +741,8 @@ namespace secRMMMDMIntune.MDM.Intune
 
         /// <summary>
         /// The caller takes this return value only when compliance is required, and the state set
-        /// here is what decides the outcome. The NAC path accepts only "true" as compliant. The
-        /// Graph path also accepts "compliant".
+        /// here is what decides the outcome. Both the NAC path and the Graph path accept "true"
+        /// or "compliant" as compliant.
         /// </summary>
         private bool CheckDeviceForComplianceState(string stringFunctionName_in, IntuneDevice IntuneDevice_in)
         {
@@ -755,9 +755,9 @@ namespace secRMMMDMIntune.MDM.Intune
                     m_boolAttemptCallToIntuneNAC = true;
                     // The NAC call changes complianceState to "false" only when the device is on
                     // the non-compliant list. Otherwise it leaves the Graph value alone, so
-                    // "compliant" from Graph still fails the NAC test below.
+                    // "compliant" from Graph still passes the NAC test below.
                     CheckComplianceViaIntuneNAC(stringFunctionName_in, IntuneDevice_in);
-                    if (IntuneDevice_in.complianceState == "true")
+                    if ((IntuneDevice_in.complianceState == "true") || (IntuneDevice_in.complianceState == "compliant"))
                     {
                         m_enumDeviceState = _enumDeviceState.Compliant;
                         Log(String.Format("IntuneGraphApi.CheckDeviceForComplianceState: DEVICE IS COMPLIANT via Intune NAC."));
