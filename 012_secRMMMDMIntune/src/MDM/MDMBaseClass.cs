@@ -422,12 +422,14 @@ namespace secRMMMDMIntune.MDM
                     //local cache is older
                     if (m_DateTimeNetworkCacheDataFile < DateTime.UtcNow.AddHours(m_doubleRefreshDataLimitHours))
                     {
-                        // In this branch boolResult stays false and m_stringDataFile is not set
-                        // here, whether or not the refresh succeeds.
+                        // In this branch the local cache file is used, whether or not the refresh
+                        // succeeds.
                         if (GetDataFromMDMDataSource())
                         {
                             CopyFile(m_stringLocalCacheDataFile, m_stringNetworkCacheDataFile);
                         }
+                        m_stringDataFile = m_stringLocalCacheDataFile;
+                        boolResult = true;
                     }
                     else
                     {
