@@ -36,6 +36,11 @@ namespace secRMMSafeCopy
 
         private bool m_boolShowTraceData;
 
+        /// <summary>
+        /// Set when a file in a local directory copy could not be copied.
+        /// </summary>
+        private bool m_boolLocalDirectoryFileFailed;
+
 
         private bool m_boolUserHitCancelButton;
 
@@ -1021,7 +1026,7 @@ namespace secRMMSafeCopy
                                 {
                                     // Each entry is "relativePath@objectId@type". Fewer than three
                                     // fields throws IndexOutOfRangeException, which the outer
-                                    // empty catch absorbs, ending the walk for this object.
+                                    // catch turns into a failure, ending the walk for this object.
                                     string[] arrayOfDirectoryObjects = stringTemp.Split('@');
                                     string fullPathDirectory = arrayOfDirectoryObjects[0];
                                     string stringObjectID = arrayOfDirectoryObjects[1];
@@ -1158,13 +1163,16 @@ namespace secRMMSafeCopy
                                             else if (m_CopyPhase == m_enumCopyPhase.PROCESS)
                                             {
                                                 // Each device file is copied straight to its
-                                                // reconstructed target. Only the last file's result
-                                                // survives in boolReturn, so an earlier failure can
-                                                // be masked by a later success.
-                                                boolReturn = m_Form1.m_secRMMWPD.CopyFileFromDevice(
+                                                // reconstructed target. Any failed file fails the
+                                                // whole object.
+                                                bool boolFileCopied = m_Form1.m_secRMMWPD.CopyFileFromDevice(
                                                     stringFullNewSource,
                                                     stringNewTarget);
-                                                if (boolReturn)
+                                                if (boolFileCopied == false)
+                                                {
+                                                    boolReturn = false;
+                                                }
+                                                if (boolFileCopied)
                                                 {
                                                     UpdateUserInterface(
                                                         stringFullNewSource,
@@ -1191,6 +1199,7 @@ namespace secRMMSafeCopy
                     }
                     catch (Exception)
                     {
+                        boolReturn = false;
                     }
                 }
                 // Record the success...since we have the CopyObject_in variable, record it here.
@@ -1272,13 +1281,18 @@ namespace secRMMSafeCopy
                     LogCopyOperationToEventLog(CopyObject_in.stringObjectName, stringNewTarget);
                 }
 
-                // The recursive copy reports per-file errors through the UI and does not return
-                // them. Only an exception such as a vanished subdirectory turns this item into a
-                // failure.
+                // The recursive copy reports per-file errors through the UI and flags them in a
+                // field. A flagged file or an exception such as a vanished subdirectory turns this
+                // item into a failure.
                 try
                 {
+                    m_boolLocalDirectoryFileFailed = false;
                     PerformCopyOfLogicalDiskDirectoryToLogicalDiskRecursive(CopyObject_in.stringObjectName,
                         stringNewTarget, true);
+                    if (m_boolLocalDirectoryFileFailed)
+                    {
+                        boolReturn = false;
+                    }
                 }
                 catch (Exception)
                 {
@@ -1377,6 +1391,14 @@ namespace secRMMSafeCopy
                                 stringReturn = e.Message;
                             }
                         }
+                        else
+                        {
+                            stringReturn = "failed";
+                        }
+                        if (stringReturn != null)
+                        {
+                            m_boolLocalDirectoryFileFailed = true;
+                        }
                     }
                     if (((m_CopyPhase == m_enumCopyPhase.VALIDATION) && m_boolPracticeMode)
                         || m_CopyPhase == m_enumCopyPhase.PROCESS)
@@ -1384,8 +1406,7 @@ namespace secRMMSafeCopy
                         string stringStatus = "";
                         if (m_CopyPhase == m_enumCopyPhase.PROCESS)
                         {
-                            // A null message means the copy succeeded. A declined overwrite also
-                            // leaves it null, so that file is still shown as completed.
+                            // A null message means the copy succeeded.
                             if (stringReturn == null)
                             {
                                 stringStatus = ActionCopy.m_stringCompletedCopyOperationText;
@@ -1527,9 +1548,10 @@ namespace secRMMSafeCopy
                     // Determine whether the file exists in the directory.
                     string stringTargetFile = stringTargetDirectory_in + (boolAddPath ? stringPath : "") + Path.GetFileName(file);
 
-                    // Only the error text is kept from this check. Whether the device copy is
-                    // allowed is decided by boolSecurityCheckPassed on the object.
-                    SecurityCheck(file, stringTargetFile, out CopyObject_in.stringSecurityCheckError);
+                    // The check result is stored in boolSecurityCheckPassed on the object, which
+                    // decides whether the device copy is allowed.
+                    CopyObject_in.boolSecurityCheckPassed =
+                        SecurityCheck(file, stringTargetFile, out CopyObject_in.stringSecurityCheckError);
 
                     boolReturn = PerformCopyOfNonWPDFileToWPDFile(file, stringTargetDirectory_in,
                         stringTargetFile, ref CopyObject_in);
