@@ -311,12 +311,13 @@ namespace secRMMSafeCopy
         /// named after the script in the output folder, not from redirected streams. Returns
         /// m_intReturnCode: 1 when the process ran and no .err file exists, -1 when an .err file
         /// exists, -2 when no output folder or script path was given. On a missing script, a failed
-        /// start or an exception, it shows a message box and leaves the code unchanged. These
+        /// start or an exception, it shows a message box and returns -2. The other
         /// fields are never reset here, so values from an earlier call on the same instance stay
         /// unless overwritten.
         /// </summary>
         public int Call(string stringPowershellFile_in, string stringParameters_in, string stringMessageBoxTile_in, string stringOutputErrorDebugFilesFolder_in) 
         {
+            this.m_intReturnCode = -2;
             if (System.IO.File.Exists(stringPowershellFile_in))
             {
                 try
