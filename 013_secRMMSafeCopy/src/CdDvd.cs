@@ -1135,6 +1135,11 @@ namespace secRMMSafeCopy
                                 {
                                     TreeNode TreeNodeLowTwo = TreeNodeLowOne;
 
+                                    if ((NewTreeNodeMountOrAccessPoint.TreeView != null) || (NewTreeNodeMountOrAccessPoint.Parent != null))
+                                    {
+                                        NewTreeNodeMountOrAccessPoint = (TreeNode)NewTreeNodeMountOrAccessPoint.Clone();
+                                    }
+
                                     SetTextAndTooltipForEncryptedDataTreeNode(ref NewTreeNodeMountOrAccessPoint, l_stringCdDriveLetter, l_stringMountOrAccessPoint);
 
                                     TreeNodeLowTwo.Nodes.Add(NewTreeNodeMountOrAccessPoint);
