@@ -247,9 +247,8 @@ namespace secRMMSafeCopy
                 {
                     // Preapproval is required
                     m_CopyAction = new ActionCopy(1, m_Form1);
-                    // Uses m_stringFolderWithFiles, which holds the value from the last Save or
-                    // folder browse, not a fresh read of the text box.
-                    m_CopyAction.AddDirectory(m_stringFolderWithFiles, false, 1, false, null);
+                    // Reads the text box afresh, so the folder matches the one validated above.
+                    m_CopyAction.AddDirectory(textBoxFolderWithFiles.Text.Trim(), false, 1, false, null);
                     b = m_CopyAction.ProcessPreApproval(false);
                 }
                 else
