@@ -639,7 +639,7 @@ namespace secRMMSafeCopy
                 
                 m_stringNamedPipeServerName = l_stringProcessName + l_stringProcessIdD6;
 
-                // Mono has neither message-mode pipes nor WindowsIdentity.Owner: there the page goes without the
+                // Mono has neither message-mode pipes nor WindowsIdentity.User: there the page goes without the
                 // script's messages instead of the thread's exception ending the program.
                 Thread l_ThreadGetNamedPipeServerStreamClientConnections = new Thread(() =>
                 {
@@ -666,9 +666,9 @@ namespace secRMMSafeCopy
                 while( !boolNamedPipeServerThreadsStarted )
                 {
                     PipeAccessRule rule1 = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
-                    // Users get full control and LocalSystem gets read/write, so the script can
-                    // open the pipe.
-                    PipeAccessRule rule2 = new PipeAccessRule(new  SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, WindowsIdentity.GetCurrent().Owner), PipeAccessRights.FullControl, AccessControlType.Allow);          
+                    // The current user gets read/write plus new instances and LocalSystem gets
+                    // read/write, so the script can open the pipe.
+                    PipeAccessRule rule2 = new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance, AccessControlType.Allow);          
                     PipeSecurity pipeSecurity = new PipeSecurity();
                     pipeSecurity.AddAccessRule(rule1);
                     pipeSecurity.AddAccessRule(rule2);
