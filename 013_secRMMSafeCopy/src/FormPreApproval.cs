@@ -146,14 +146,17 @@ namespace secRMMSafeCopy
         }
 
         /// <summary>
-        /// The pipe stream and handle are closed only when components is non-null. Closing the
+        /// The pipe stream and handle are closed whenever disposing. Closing the
         /// handle can unblock the pipe thread still waiting in ConnectNamedPipe.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            if (disposing && (components != null))
+            if (disposing)
             {
-                components.Dispose();
+                if (components != null)
+                {
+                    components.Dispose();
+                }
 
                 try
                 {
@@ -194,6 +197,7 @@ namespace secRMMSafeCopy
             MessageReceived += NamedPipeServer_MessageReceived;
 
             m_ThreadNamedPipe = new Thread(ThreadNamedPipe);
+            m_ThreadNamedPipe.IsBackground = true;
 
             m_ThreadNamedPipe.Start();
 
@@ -277,7 +281,7 @@ namespace secRMMSafeCopy
             {
                 UpdateProgressBarCallback d = new UpdateProgressBarCallback(CallProgressBarPerformStep);
 
-                this.Invoke(d, new object[] { intFunction_in });
+                this.BeginInvoke(d, new object[] { intFunction_in });
             }
             else
             {
