@@ -55,6 +55,11 @@ namespace secRMMSafeCopy
                 l_intScore++;
             }
 
+            if (l_intScore == 0)
+            {
+                return (PasswordScore.VeryWeak);
+            }
+
             return ((PasswordScore)l_intScore);
         }
     }
