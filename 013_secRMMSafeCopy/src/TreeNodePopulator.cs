@@ -470,14 +470,15 @@ namespace secRMMSafeCopy
                     xmlDocument.XmlResolver = null;
                     try
                     {
-                        // After a parse error the message is shown and processing goes on with an
-                        // empty document. Every list is then empty and the user and program count
-                        // as allowed.
+                        // After a parse error the message is shown and the result is "Not
+                        // Authorized.".
                         xmlDocument.LoadXml(this.m_stringSafeCopyXML);
                     }
                     catch (XmlException xmle)
                     {
                         MessageBox.Show(xmle.Message);
+                        this.m_stringNotAuthorizedReason = xmle.Message;
+                        return "Not Authorized.";
                     }
 
                     this.m_boolUserIsInAllowedUsersList = true;     // Start with yes until we prove otherwise.
@@ -487,10 +488,17 @@ namespace secRMMSafeCopy
                         string stringAllowedUsers = nodeListAllowedUsers[i].InnerText.Trim();
                         if (stringAllowedUsers.Length != 0)
                         {
-                            // This is a substring test on the whole list text, so a name that is a
-                            // prefix of a listed name, such as a listed "DOM\bobby" for "DOM\bob",
-                            // also passes.
-                            if (stringAllowedUsers.IndexOf(WindowsIdentity.GetCurrent().Name, StringComparison.CurrentCultureIgnoreCase) == -1)
+                            // Each separated entry is compared whole, apart from case.
+                            bool boolFoundUser = false;
+                            foreach (string stringAllowedUser in stringAllowedUsers.Split(new char[] { ';', ',', '|', '\r', '\n', '\t' }))
+                            {
+                                if (stringAllowedUser.Trim().Equals(WindowsIdentity.GetCurrent().Name, StringComparison.CurrentCultureIgnoreCase))
+                                {
+                                    boolFoundUser = true;
+                                    break;
+                                }
+                            }
+                            if (!boolFoundUser)
                             {
                                 this.m_boolUserIsInAllowedUsersList = false;
                                 if (Form1.g_intDebugFlag != 0)
@@ -717,10 +725,9 @@ namespace secRMMSafeCopy
                                         {
                                             // A containment test: the device's PNP id only has to
                                             // contain the entry. An empty entry, for example from
-                                            // a trailing ';', is contained in every id and lets
-                                            // any device pass.
+                                            // a trailing ';', is skipped.
                                             string stringApprovedInternalIds = arrayOfInternalIds[j].Replace(m_stringEnforceWhenPluggedIn, "");
-                                            if (stringVidPid.IndexOf(stringApprovedInternalIds, StringComparison.CurrentCultureIgnoreCase) != -1)
+                                            if ((stringApprovedInternalIds.Length != 0) && (stringVidPid.IndexOf(stringApprovedInternalIds, StringComparison.CurrentCultureIgnoreCase) != -1))
                                             {
                                                 boolFoundInternalId = true;
                                                 break;
