@@ -136,6 +136,8 @@ namespace secRMMSafeCopy
 
             ShellBrowser.DesktopItem.Expand(false, true, IntPtr.Zero);
 
+            m_ListShellItemsWPD.Clear();
+
             // add drive to list
             foreach (ShellItem thisItem in ShellBrowser.DesktopItem.SubFolders)
             {
@@ -163,8 +165,8 @@ namespace secRMMSafeCopy
                                 thisDriveItem.Type == "Mobile Phone" ||
                                 thisDriveItem.Text.IndexOf("BlackBerry", StringComparison.CurrentCultureIgnoreCase) != -1)
                             {
-                                // The list is not cleared here, so each walk appends to what
-                                // earlier walks added.
+                                // The list is cleared before each walk, so it holds only
+                                // devices found by this walk.
                                 m_ListShellItemsWPD.Add(thisDriveItem);
                             }
                             else
