@@ -532,8 +532,8 @@ namespace secRMMSafeCopy
                     stringError_out = e.Message;
                 }
             }
-            // Without a token, no copy is attempted and the result is false.
-            if (!string.IsNullOrEmpty(m_secRMMWPDApiWriteToken))
+            // Without a token, or when the security check did not pass, no copy is attempted and the result is false.
+            if (boolSecurityCheckPassed_in && !string.IsNullOrEmpty(m_secRMMWPDApiWriteToken))
             {
                 try
                 {
