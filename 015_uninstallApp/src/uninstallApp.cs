@@ -85,6 +85,7 @@ namespace uninstallApp
                     {
                         Console.WriteLine(s.TrimEnd());
                     }
+                    stringReturn = String.Empty;
 
                 }
             }
