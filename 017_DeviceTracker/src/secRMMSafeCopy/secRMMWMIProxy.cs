@@ -313,9 +313,11 @@ namespace secRMMSafeCopy
                     }
                 }
                 stringReturnValue = CallWMI(ref ManagementBaseObjectInParams, stringMethodName, "GetRemovableMediaDevices");
-                // Disposed without a null check, so this throws if GetMethodParameters failed
-                // above.
-                ManagementBaseObjectInParams.Dispose();
+                // Disposed only when GetMethodParameters succeeded above.
+                if (ManagementBaseObjectInParams != null)
+                {
+                    ManagementBaseObjectInParams.Dispose();
+                }
             }
 
             return stringReturnValue;
@@ -355,7 +357,10 @@ namespace secRMMSafeCopy
                 }
 
                 stringReturnValue = CallWMI(ref ManagementBaseObjectInParams, stringMethodName, "WriteToSecRMMEventLog");
-                ManagementBaseObjectInParams.Dispose();
+                if (ManagementBaseObjectInParams != null)
+                {
+                    ManagementBaseObjectInParams.Dispose();
+                }
             }
 
             return stringReturnValue;
@@ -394,7 +399,10 @@ namespace secRMMSafeCopy
                 }
 
                 stringReturnValue = CallWMI(ref ManagementBaseObjectInParams, stringMethodName, "GetApprovalToLaunchSafeCopy");
-                ManagementBaseObjectInParams.Dispose();
+                if (ManagementBaseObjectInParams != null)
+                {
+                    ManagementBaseObjectInParams.Dispose();
+                }
             }
 
             return stringReturnValue;
@@ -436,7 +444,10 @@ namespace secRMMSafeCopy
                 }
 
                 stringReturnValue = CallWMI(ref ManagementBaseObjectInParams, stringMethodName, "GetApprovalToPerformCopy");
-                ManagementBaseObjectInParams.Dispose();
+                if (ManagementBaseObjectInParams != null)
+                {
+                    ManagementBaseObjectInParams.Dispose();
+                }
             }
 
             return stringReturnValue;
@@ -471,7 +482,10 @@ namespace secRMMSafeCopy
                 }
 
                 stringReturnValue = CallWMI(ref ManagementBaseObjectInParams, stringMethodName, "WriteDeviceTrackerFile");
-                ManagementBaseObjectInParams.Dispose();
+                if (ManagementBaseObjectInParams != null)
+                {
+                    ManagementBaseObjectInParams.Dispose();
+                }
             }
 
             return stringReturnValue;
