@@ -1106,7 +1106,7 @@ namespace secRMMParsing
                                 color = Color.Red;
                             }
                         }
-                        else if (bIsBitLocker && stringAdditionalInfo.IndexOf("succeeded. ", StringComparison.CurrentCultureIgnoreCase) == -1 && stringAdditionalInfo.IndexOf("BitLocker", StringComparison.CurrentCultureIgnoreCase) == -1)
+                        else if (bIsBitLocker && stringAdditionalInfo.IndexOf("succeeded. ", StringComparison.CurrentCultureIgnoreCase) == -1)
                         {
                             color = Color.Red;
                         }           
