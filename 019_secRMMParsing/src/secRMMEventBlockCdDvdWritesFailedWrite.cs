@@ -62,7 +62,8 @@ namespace secRMMParsing
                     case FieldOffset.SourceFileLastWrite:
                     case FieldOffset.ProgramName:
                     case FieldOffset.ProgramPID:
-                    case FieldOffset.AdditionalProgramInfo:     boolSupportedData = true;   break;
+                    case FieldOffset.AdditionalProgramInfo:
+                    case FieldOffset.Message:                   boolSupportedData = true;   break;
 
                     default:                                    boolSupportedData = false;  break;
                     }
