@@ -59,6 +59,7 @@ namespace secRMMParsing
                     case FieldOffset.SourceFileLastWrite:
                     case FieldOffset.ProgramName:
                     case FieldOffset.ProgramPID:
+                    case FieldOffset.Message:
                     case FieldOffset.AdditionalProgramInfo:     boolSupportedData = true;   break;
 
                     default:                                    boolSupportedData = false;  break;
