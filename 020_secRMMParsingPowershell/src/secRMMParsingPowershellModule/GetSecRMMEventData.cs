@@ -169,9 +169,9 @@ namespace secRMMParsingPowershellModule
                     long longId = (long)intId;
                     // The arrays are indexed by position in Id; a shorter TimeCreated, MachineName
                     // or Message array throws IndexOutOfRangeException.
-                    System.DateTime? DateTimeCreated = this.TimeCreated[intIndex];
-                    String stringMachineName = this.MachineName[intIndex];
-                    String stringMessage = this.Message[intIndex];
+                    System.DateTime? DateTimeCreated = this.TimeCreated != null ? this.TimeCreated[intIndex] : (System.DateTime?)null;
+                    String stringMachineName = this.MachineName != null ? this.MachineName[intIndex] : null;
+                    String stringMessage = this.Message != null ? this.Message[intIndex] : null;
                     objectEventRecordRaw = m_secRMMGetEvent.ProcessEventRecord(longId, DateTimeCreated.HasValue ? DateTimeCreated.Value : System.DateTime.Now, stringMachineName, stringMessage);
                     WriteObject(objectEventRecordRaw);
                     ++intIndex;
