@@ -151,7 +151,7 @@ namespace CryptographyDll
         }
 
         /// <summary>
-        /// The library is loaded at most once per wrapper; the handle check keeps repeated calls
+        /// Loading is attempted until it succeeds; the handle check keeps repeated calls
         /// from loading it again.
         /// </summary>
         private bool DynamicallyLoadDll()
@@ -186,10 +186,7 @@ namespace CryptographyDll
                     {
                         MessageBox.Show( "DynamicallyLoadDll: Could not load dll " + stringDllFullPath );
                     }
-                    // This is set even when LoadLibrary returned zero and no delegates were made,
-                    // so the calling method then invokes a null delegate and its own catch returns
-                    // null.
-                    m_boolDllIsLoaded = true;
+                    m_boolDllIsLoaded = m_IntPtrDllHandle != IntPtr.Zero;
                 }
                 catch (Exception)
                 {

@@ -193,7 +193,7 @@ namespace CryptographyDll
 
 
         /// <summary>
-        /// Loading is attempted once per instance, guarded by the handle still being zero.
+        /// Loading is attempted until it succeeds, guarded by the handle still being zero.
         /// </summary>
         private bool DynamicallyLoadDll()
         {
@@ -236,7 +236,7 @@ namespace CryptographyDll
                     {
                         System.Windows.Forms.MessageBox.Show("DynamicallyLoadDll: Could not load dll " + l_stringDllFile);
                     }
-                    m_boolDllIsLoaded = true;
+                    m_boolDllIsLoaded = m_IntPtrDllHandle != IntPtr.Zero;
                 }
                 catch (Exception)
                 {
