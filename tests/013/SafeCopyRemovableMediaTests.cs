@@ -164,6 +164,16 @@ namespace Tests.SafeCopy013
         }
 
         [Fact]
+        public void AllowedInternalIdsEndingInASeparatorLetOnlyTheListedDevice()
+        {
+            File.WriteAllText(Path.Combine(m_repo, "root/CIMV2/secRMMSafeCopyWMIProvider/Default.xml"), "<SafeCopy><AllowedInternalIds>vid_05ac&amp;pid_12a8;" +
+                "</AllowedInternalIds><Devices>Internal Storage" + PhoneId + ";Internal Storage\\\\?\\usb#vid_04e8&amp;pid_6860#X9</Devices></SafeCopy>");
+            string[] tree = null;
+            RunForm1(form => tree = form.treeView2.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+            Assert.Equal(new[] { "My Phone" }, tree);
+        }
+
+        [Fact]
         public void CopiesToTheDeviceUnlessThePolicyRefusesOrTheOverwriteIsSkipped()
         {
             File.WriteAllText(Path.Combine(m_local, "a.txt"), "new");
@@ -235,6 +245,9 @@ namespace Tests.SafeCopy013
             File.WriteAllText("E:/readme.txt", "read me");
             File.WriteAllText(Path.Combine(m_local, "docs/a.txt"), "a");
             File.WriteAllText(Path.Combine(m_local, "docs/b.txt"), "b");
+            // a file of the folder whose target a folder takes (Mono copies into a folder of the file's name: two deep)
+            File.WriteAllText(Path.Combine(m_local, "docs/c.txt"), "c");
+            Directory.CreateDirectory("E:/docs/c.txt/c.txt");
             try
             {
                 string[] reports = null;
@@ -257,6 +270,7 @@ namespace Tests.SafeCopy013
                 Assert.Contains("806: Removable Media File  E:/readme.txt deleted", File.ReadAllText(Path.Combine(m_repo, "root/CIMV2/secRMMSafeCopyWMIProvider/EventLog.txt")));
                 Assert.Equal("a", File.ReadAllText("E:/docs/a.txt"));
                 Assert.Equal("b", File.ReadAllText("E:/docs/b.txt"));
+                Assert.Contains(m_seen, s => s.StartsWith("copy False: docs completed") && s.Contains("c.txt Access to the path"));
             }
             finally { Directory.Delete("E:", true); }
         }

@@ -99,6 +99,10 @@ namespace Tests.SafeCopy013
             Assert.True(r.ClosedItself);
             Assert.Equal(new[] { "Not Authorized.\nUser is not in AllowedUsers" }, r.Messages);
 
+            // a listed name that only begins with the user's name
+            Repository("DOM\\alice;" + WindowsIdentity.GetCurrent().Name + "2");
+            Assert.Equal(new[] { "Not Authorized.\nUser is not in AllowedUsers" }, RunForm1().Messages);
+
             Repository(null);
             r = RunForm1();
             Assert.True(r.ClosedItself);
@@ -119,6 +123,7 @@ namespace Tests.SafeCopy013
         [Theory]
         [InlineData("", PasswordScore.Blank)]
         [InlineData("abc", PasswordScore.VeryWeak)]
+        [InlineData("abcdefg", PasswordScore.VeryWeak)]
         [InlineData("Abcdefgh1", PasswordScore.Medium)]
         public void PasswordStrength(string password, PasswordScore expected)
         {

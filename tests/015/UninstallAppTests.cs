@@ -13,6 +13,8 @@ namespace Tests
                 string output = portal.InstalledApps();
                 Assert.DoesNotContain("Fabrikam.Scanner", output);
                 Assert.Contains("Contoso.Notes_1.2.3.4_x64__8wekyb3d8bbwe", output);
+                // the delete goes to the host that listed the packages
+                Assert.Contains("DELETE http://127.0.0.1:10080/api/app/packagemanager/package", portal.Log);
             }
         }
 
