@@ -426,7 +426,7 @@ namespace secRMMSafeCopy
                         {
                             // Converts a block count to bytes at 2048 bytes per block, e.g. 500000
                             // blocks become 1024000000 bytes.
-                            longReturn *= 2048;
+                            longReturn *= CdDvd.m_longCdDiscSectorSize;
                         }
                     }
                 }

@@ -168,7 +168,7 @@ namespace secRMMSafeCopy {
 
 				if (longFreeMediaBlocks != 0) {
 					// Assumes 2048-byte blocks, e.g. 1,000 blocks gives 2,048,000 bytes.
-					longFree = longFreeMediaBlocks * 2048;
+					longFree = longFreeMediaBlocks * CdDvd.m_longCdDiscSectorSize;
 					stringFree_temp = longFree.ToString("N0");
 					stringFreeFormatted_temp = FormatSize(longFree);
 				}

@@ -43,35 +43,35 @@ namespace secRMMParsing
             // containing both SmartPhone and BitLocker text is treated as SmartPhone.
             if( (m_ArrayOfMessageLines.Length >= m_intLineForAdditionalInfo + 1) )
                 {
-                if( m_ArrayOfMessageLines[4].IndexOf(m_stringAdditionalSmartPhoneInfoPrefix, StringComparison.CurrentCultureIgnoreCase) != -1 )
+                if( m_ArrayOfMessageLines[m_intLineForAdditionalInfo].IndexOf(m_stringAdditionalSmartPhoneInfoPrefix, StringComparison.CurrentCultureIgnoreCase) != -1 )
                 {
-                    stringAdditionalInfo = m_ArrayOfMessageLines[4].Replace(m_stringAdditionalSmartPhoneInfoPrefix, "");
+                    stringAdditionalInfo = m_ArrayOfMessageLines[m_intLineForAdditionalInfo].Replace(m_stringAdditionalSmartPhoneInfoPrefix, "");
                 }
-                else if (m_ArrayOfMessageLines[4].IndexOf(m_stringAdditionalBitLockerInfo, StringComparison.CurrentCultureIgnoreCase) != -1)
+                else if (m_ArrayOfMessageLines[m_intLineForAdditionalInfo].IndexOf(m_stringAdditionalBitLockerInfo, StringComparison.CurrentCultureIgnoreCase) != -1)
                 {
-                    stringAdditionalInfo = m_ArrayOfMessageLines[4];
+                    stringAdditionalInfo = m_ArrayOfMessageLines[m_intLineForAdditionalInfo];
                 }
-                else if (m_ArrayOfMessageLines[4].IndexOf(m_stringAdditionalCdDvdInfoPrefix, StringComparison.CurrentCultureIgnoreCase) != -1)
+                else if (m_ArrayOfMessageLines[m_intLineForAdditionalInfo].IndexOf(m_stringAdditionalCdDvdInfoPrefix, StringComparison.CurrentCultureIgnoreCase) != -1)
                 {
-                    stringAdditionalInfo = m_ArrayOfMessageLines[4];
+                    stringAdditionalInfo = m_ArrayOfMessageLines[m_intLineForAdditionalInfo];
                 }
-                else if (m_ArrayOfMessageLines[4].IndexOf(m_stringAdditionalHypervisorPrefix, StringComparison.CurrentCultureIgnoreCase) != -1)
+                else if (m_ArrayOfMessageLines[m_intLineForAdditionalInfo].IndexOf(m_stringAdditionalHypervisorPrefix, StringComparison.CurrentCultureIgnoreCase) != -1)
                 {
-                    stringAdditionalInfo = m_ArrayOfMessageLines[4];
+                    stringAdditionalInfo = m_ArrayOfMessageLines[m_intLineForAdditionalInfo];
                 }
-                else if (m_ArrayOfMessageLines[4].IndexOf(m_stringAdditionalDeviceMountedOnPrefix, StringComparison.CurrentCultureIgnoreCase) != -1)
+                else if (m_ArrayOfMessageLines[m_intLineForAdditionalInfo].IndexOf(m_stringAdditionalDeviceMountedOnPrefix, StringComparison.CurrentCultureIgnoreCase) != -1)
                 {
-                    stringAdditionalInfo = m_ArrayOfMessageLines[4];
+                    stringAdditionalInfo = m_ArrayOfMessageLines[m_intLineForAdditionalInfo];
                 }
             }
 
             // This runs after the line-4 checks, so BitLocker text found on the user line
             // overrides them. The value is everything from the match onward. For example, "user x
             // BitLocker on" gives "BitLocker on".
-            int x = m_ArrayOfMessageLines[3].IndexOf(m_stringAdditionalBitLockerInfo, StringComparison.CurrentCultureIgnoreCase);
+            int x = m_ArrayOfMessageLines[m_intLineForUser].IndexOf(m_stringAdditionalBitLockerInfo, StringComparison.CurrentCultureIgnoreCase);
             if (x != -1)
             {
-                stringAdditionalInfo = m_ArrayOfMessageLines[3].Substring(x);
+                stringAdditionalInfo = m_ArrayOfMessageLines[m_intLineForUser].Substring(x);
             }
 
             ProcessAdditionalInfoData( stringAdditionalInfo );

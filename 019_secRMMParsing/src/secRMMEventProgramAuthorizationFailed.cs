@@ -32,7 +32,7 @@ namespace secRMMParsing
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
             // Line 1 always holds the device details. Every device-bearing event in this set reads
             // that same line.
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
             ProcessFilesData(m_ArrayOfMessageLines[m_intLineForTargetFile], m_ArrayOfMessageLines[m_intLineForSourceFile]);
             ProcessProgramData(m_ArrayOfMessageLines[m_intLineForProgram]);
             // Line 7 holds the authorized programs list. It is stored in the message field.

@@ -28,7 +28,7 @@ namespace secRMMParsing
         {
             // Needs at least eight lines, since line 7 is read without a length check.
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
             ProcessFilesData(m_ArrayOfMessageLines[m_intLineForTargetFile], m_ArrayOfMessageLines[m_intLineForSourceFile]);
             ProcessProgramData(m_ArrayOfMessageLines[m_intLineForProgram]);
             // The authorized serial numbers list goes into the message field.

@@ -31,7 +31,7 @@ namespace secRMMParsing
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
 
             // Line 1 is the device line, shared with the other device events.
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
 
             ProcessFilesData(m_ArrayOfMessageLines[m_intLineForTargetFile], m_ArrayOfMessageLines[m_intLineForSourceFile]);
 

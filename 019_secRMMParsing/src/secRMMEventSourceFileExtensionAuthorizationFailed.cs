@@ -29,7 +29,7 @@ namespace secRMMParsing
             // All reads are unchecked, so the message must have at least eight lines or indexing
             // throws.
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
             ProcessFilesData(m_ArrayOfMessageLines[m_intLineForTargetFile], m_ArrayOfMessageLines[m_intLineForSourceFile]);
             ProcessProgramData(m_ArrayOfMessageLines[m_intLineForProgram]);
             // The authorized extension list is placed in the message field.

@@ -26,7 +26,7 @@ namespace secRMMParsing
         {
             // Lines up to 5 are read without a check, so at least six lines are required.
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
             ProcessFilesData(m_ArrayOfMessageLines[m_intLineForTargetFile], m_ArrayOfMessageLines[m_intLineForSourceFile]);
 
             // The program is on line 6, so seven lines are needed. With a length of 6, 7 <= 6

@@ -28,7 +28,7 @@ namespace secRMMParsing
             // The user is on line 5 here, not line 3 as in the online user event. Eight lines are
             // required.
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
             ProcessFilesData(m_ArrayOfMessageLines[m_intLineForTargetFile], m_ArrayOfMessageLines[m_intLineForSourceFile]);
             ProcessProgramData(m_ArrayOfMessageLines[m_intLineForProgram]);
             // The authorized users list goes into the message field.

@@ -27,7 +27,7 @@ namespace secRMMParsing
             string stringAdditionalEventInfo="";
             
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
             ProcessFilesData("", "");
             ProcessProgramData("");
             ProcessMessageData("");

@@ -29,7 +29,7 @@ namespace secRMMParsing
 
             // Lines up to 6 are read directly, so at least seven lines are required.
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
             ProcessFilesData(m_ArrayOfMessageLines[m_intLineForTargetFile], m_ArrayOfMessageLines[m_intLineForSourceFile]);
             ProcessProgramData(m_ArrayOfMessageLines[m_intLineForProgram]);
             // A completed write carries no list, so the message is empty.

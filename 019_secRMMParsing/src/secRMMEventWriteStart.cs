@@ -37,7 +37,7 @@ namespace secRMMParsing
             ProcessUserData(m_ArrayOfMessageLines[m_intLineForUser]);
 
             // Device
-            ProcessDeviceData(m_ArrayOfMessageLines[1]);
+            ProcessDeviceData(m_ArrayOfMessageLines[m_intLineForDevice]);
 
             // Files
             ProcessFilesData(m_ArrayOfMessageLines[m_intLineForTargetFile],
