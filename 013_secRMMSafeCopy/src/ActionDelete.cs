@@ -127,11 +127,11 @@ namespace secRMMSafeCopy
                 return boolResult;
             }
 
-            int intCountOfObjectsTargetedForDelete = (int)ArrayListOfActionObjects.Count;
+            int intCountOfObjectsTargetedForDelete = ArrayListOfActionObjects.Count;
             TreeNode ScrollToTreeNode = null;
             foreach (ActionObject DeleteObject in ArrayListOfActionObjects)
             {
-                TreeNode DeleteTreeNode = (TreeNode)DeleteObject.m_TreeNode;
+                TreeNode DeleteTreeNode = DeleteObject.m_TreeNode;
                 if (DeleteTreeNode != null)
                 {
                     // The scroll target is chosen in this order: previous sibling, then next

@@ -348,8 +348,7 @@ namespace secRMMSafeCopy
             // pipe.
             m_SafeFileHandleForNamedPipe = CreateNamedPipe(
                 strPipeName,
-                (uint)(pipeAccessDuplex |
-                       overlapped),
+                pipeAccessDuplex | overlapped,
                 (uint)0,
                 PIPE_UNLIMITED_INSTANCES,
                 BUFFER_SIZE,

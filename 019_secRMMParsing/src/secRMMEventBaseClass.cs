@@ -240,7 +240,7 @@ namespace secRMMParsing
             if (intIndexOfSid != -1)
             {
                 stringUserSID = stringUser.Substring(intIndexOfSid + m_stringSIDKeyword.Length);
-                stringUser = (String)stringUser.Substring(0, intIndexOfSid);
+                stringUser = stringUser.Substring(0, intIndexOfSid);
             }
             else
             {
@@ -249,9 +249,9 @@ namespace secRMMParsing
 
             // Remove any BitLocker text
             int intIndexOfBL = stringUser.IndexOf("BitLocker");         
-            if (intIndexOfBL != (int)-1)
+            if (intIndexOfBL != -1)
             {
-                stringUser = (String)stringUser.Substring(0, intIndexOfBL);
+                stringUser = stringUser.Substring(0, intIndexOfBL);
             }
 
             // User and UserSID are always added together, even when empty, so that later columns
@@ -378,7 +378,7 @@ namespace secRMMParsing
             {
                 stringSize = stringFile2.Substring(intIndexOfComma + m_stringSourceFileSizeKeyword.Length, intIndexOfSpace - (intIndexOfComma + m_stringSourceFileSizeKeyword.Length));
                 stringTimeWritten = stringFile2.Substring(intIndexOfSpace + m_stringSourceFileLastWriteTimeKeyword.Length);
-                stringFile2 = (String)stringFile2.Substring(0, intIndexOfComma);
+                stringFile2 = stringFile2.Substring(0, intIndexOfComma);
             }
             else
             {
@@ -416,7 +416,7 @@ namespace secRMMParsing
             if (intIndexOfPidKeyword != -1)
             {
                 stringPID = stringName.Substring(intIndexOfPidKeyword + m_stringPIDKeyword.Length);
-                stringName = (String)stringName.Substring(0, intIndexOfPidKeyword);
+                stringName = stringName.Substring(0, intIndexOfPidKeyword);
             }
             else
             {
@@ -430,7 +430,7 @@ namespace secRMMParsing
             if (intIndexOfComma != -1)
             {
                 m_stringProgramAdditionalInfo = stringName.Substring(intIndexOfComma + 2);
-                stringName = (String)stringName.Substring(0, intIndexOfComma);
+                stringName = stringName.Substring(0, intIndexOfComma);
             }
             else
             {
