@@ -1009,10 +1009,8 @@ namespace secRMMSafeCopy
                         // recursive call instead. For example, with 5 entries, a directory at
                         // position 2 that adds 3 children grows the array to 8, and the recursive
                         // call starts at 5.
-                        int intTemp = CopyObject_in.m_intArrayOfDirectoryObjectsIndex;
-
                         // for each object in the copy-array: check if its a folder or a file
-                        for (int intCurrentEntry = CopyObject_in.m_stringArrayOfDirectoryObjects.Length, intIndex = intTemp;
+                        for (int intCurrentEntry = CopyObject_in.m_stringArrayOfDirectoryObjects.Length, intIndex = CopyObject_in.m_intArrayOfDirectoryObjectsIndex;
                             intIndex < intCurrentEntry;
                             intIndex++)
                         {

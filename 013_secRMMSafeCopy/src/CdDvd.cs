@@ -1133,8 +1133,6 @@ namespace secRMMSafeCopy
                             {
                                 if (TreeNodeLowOne.Text == CdDvd.m_stringCdDvdEncryptedFileName)
                                 {
-                                    TreeNode TreeNodeLowTwo = TreeNodeLowOne;
-
                                     if ((NewTreeNodeMountOrAccessPoint.TreeView != null) || (NewTreeNodeMountOrAccessPoint.Parent != null))
                                     {
                                         NewTreeNodeMountOrAccessPoint = (TreeNode)NewTreeNodeMountOrAccessPoint.Clone();
@@ -1142,10 +1140,10 @@ namespace secRMMSafeCopy
 
                                     SetTextAndTooltipForEncryptedDataTreeNode(ref NewTreeNodeMountOrAccessPoint, l_stringCdDriveLetter, l_stringMountOrAccessPoint);
 
-                                    TreeNodeLowTwo.Nodes.Add(NewTreeNodeMountOrAccessPoint);
+                                    TreeNodeLowOne.Nodes.Add(NewTreeNodeMountOrAccessPoint);
 
                                     TreeNodeMedium.Expand();
-                                    TreeNodeLowTwo.Expand();
+                                    TreeNodeLowOne.Expand();
                                     NewTreeNodeMountOrAccessPoint.Expand();
 
                                     break;

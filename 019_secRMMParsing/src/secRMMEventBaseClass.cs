@@ -205,8 +205,6 @@ namespace secRMMParsing
         protected bool AddValue(String stringValue_in, FieldOffset FieldOffset_in)
         {
             // Review:  Trip wire everthing
-            bool bAddSucceeded = true;
-
             ListColumValues.Add(stringValue_in);
 
             if (m_ListColumValues.Count != (int)FieldOffset_in)
@@ -214,7 +212,7 @@ namespace secRMMParsing
                 String.Concat("stop at ", stringValue_in);
             }
 
-            return bAddSucceeded;
+            return true;
         }
 
         /// <summary>

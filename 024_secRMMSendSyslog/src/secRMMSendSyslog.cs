@@ -213,7 +213,6 @@ namespace secRMMSendSyslog {
             //you have to call ToRawString() to get the character count
             int intMessageLength = LogglyEvent_in.Data.ToRawString().Length;
 
-            int intMaxLength = m_intSyslog_MaxLength;
             var response = await ILogglyClient_in.Log(LogglyEvent_in);
             // Kept in a field so the result of the latest send stays on the instance after the
             // call.

@@ -316,10 +316,7 @@ namespace secRMMSendEmail
                 m_ManagementBaseObjectSecRMMInputParams["strUserSID"] = "";
                 
                 ManagementBaseObject l_ManagementBaseObjectOutputParams = m_ManagementClassSecRMM.InvokeMethod("GetProperty", m_ManagementBaseObjectSecRMMInputParams, null);
-                string l_stringDebugData = (string)l_ManagementBaseObjectOutputParams["ReturnValue"];
-
-
-                string l_stringSecRMMDebugOutputValue = l_stringDebugData;
+                string l_stringSecRMMDebugOutputValue = (string)l_ManagementBaseObjectOutputParams["ReturnValue"];
                 if (!string.IsNullOrEmpty(l_stringSecRMMDebugOutputValue))
                 {
                     // Any non-empty value other than "0" turns logging on.
