@@ -360,23 +360,23 @@ namespace secRMMParsing
             // Target File: F:\folder with a long name\notepad.exe
             // Source File(s): C:\folder\notepad.exe, Size: 162816, LastWriteTime: 05/27/2011 05:15:05
 
-            string stringFile1 = stringTargetFile_in.Replace("Target File: ", "");
+            string stringTargetFile = stringTargetFile_in.Replace("Target File: ", "");
 
             // Size and LastWriteTime are split off only when both keywords are present. For
             // "C:\a.exe, Size: 162816, LastWriteTime: X" this gives SourceFile "C:\a.exe", Size
             // "162816" and LastWrite "X". With only one keyword present, both are empty and the
             // whole text stays in SourceFile.
-            string stringFile2 = stringSourceFile_in.Replace("Source File(s): ", "");
+            string stringSourceFile = stringSourceFile_in.Replace("Source File(s): ", "");
             string stringSize = null;
-            int intIndexOfComma = stringFile2.IndexOf(m_stringSourceFileSizeKeyword);
+            int intIndexOfSizeKeyword = stringSourceFile.IndexOf(m_stringSourceFileSizeKeyword);
             String stringTimeWritten = null;
-            int intIndexOfSpace = stringFile2.IndexOf(m_stringSourceFileLastWriteTimeKeyword);
+            int intIndexOfLastWriteTimeKeyword = stringSourceFile.IndexOf(m_stringSourceFileLastWriteTimeKeyword);
 
-            if (intIndexOfComma != -1 && intIndexOfSpace != -1)
+            if (intIndexOfSizeKeyword != -1 && intIndexOfLastWriteTimeKeyword != -1)
             {
-                stringSize = stringFile2.Substring(intIndexOfComma + m_stringSourceFileSizeKeyword.Length, intIndexOfSpace - (intIndexOfComma + m_stringSourceFileSizeKeyword.Length));
-                stringTimeWritten = stringFile2.Substring(intIndexOfSpace + m_stringSourceFileLastWriteTimeKeyword.Length);
-                stringFile2 = stringFile2.Substring(0, intIndexOfComma);
+                stringSize = stringSourceFile.Substring(intIndexOfSizeKeyword + m_stringSourceFileSizeKeyword.Length, intIndexOfLastWriteTimeKeyword - (intIndexOfSizeKeyword + m_stringSourceFileSizeKeyword.Length));
+                stringTimeWritten = stringSourceFile.Substring(intIndexOfLastWriteTimeKeyword + m_stringSourceFileLastWriteTimeKeyword.Length);
+                stringSourceFile = stringSourceFile.Substring(0, intIndexOfSizeKeyword);
             }
             else
             {
@@ -384,8 +384,8 @@ namespace secRMMParsing
                 stringTimeWritten = "";
             }
 
-            AddValue(stringFile1, FieldOffset.TargetFile);
-            AddValue(stringFile2, FieldOffset.SourceFile);
+            AddValue(stringTargetFile, FieldOffset.TargetFile);
+            AddValue(stringSourceFile, FieldOffset.SourceFile);
             AddValue(stringSize, FieldOffset.SourceFileSize);
             AddValue(stringTimeWritten, FieldOffset.SourceFileLastWrite);
         }

@@ -79,7 +79,7 @@ namespace secRMMParsingPowershell
                 foreach (string keyRecordId in keyRecordIdArray)
                 {
                     dynamic csharpdictionarySccmRecordSccmRecordInfoKeys = csharpdictionarySccmRecord.get_Item(keyRecordId).Keys();
-                    long logwatch_recordid = 0;
+                    long logwatch_messageid = 0;
                     DateTime logwatch_time = DateTime.MinValue;
                     string logwatch_computer = null;
                     string logwatch_messagetext = "";
@@ -89,10 +89,10 @@ namespace secRMMParsingPowershell
                         {
                             // Fragments are joined in the order the inner dictionary holds them,
                             // which is the order the rows arrived, not sorted by InsStrIndex.
-                            dynamic csharpkeys = ((Scripting.Dictionary)((Scripting.Dictionary)csharpdictionarySccmRecord.get_Item(keyRecordId)).get_Item(keyInfo)).Items();
-                            foreach (string keyInfoString in csharpkeys)
+                            dynamic csharpitems = ((Scripting.Dictionary)((Scripting.Dictionary)csharpdictionarySccmRecord.get_Item(keyRecordId)).get_Item(keyInfo)).Items();
+                            foreach (string itemMessageText in csharpitems)
                             {
-                                logwatch_messagetext += keyInfoString;
+                                logwatch_messagetext += itemMessageText;
                             }
                         }
                         else if (keyInfo == "RecordID")
@@ -101,9 +101,9 @@ namespace secRMMParsingPowershell
                         }
                         else if (keyInfo == "MessageID")
                         {
-                            // MessageID is what ends up in logwatch_recordid and is passed as the
+                            // MessageID is what ends up in logwatch_messageid and is passed as the
                             // first argument to ProcessEventRecord.
-                            logwatch_recordid = (long)Convert.ToUInt64((string)((Scripting.Dictionary)csharpdictionarySccmRecord.get_Item(keyRecordId)).get_Item(keyInfo).ToString());
+                            logwatch_messageid = (long)Convert.ToUInt64((string)((Scripting.Dictionary)csharpdictionarySccmRecord.get_Item(keyRecordId)).get_Item(keyInfo).ToString());
                         }
                         else if (keyInfo == "Time")
                         {
@@ -116,7 +116,7 @@ namespace secRMMParsingPowershell
                     }
                     // One event per distinct RecordID; a record missing a key keeps the defaults,
                     // such as DateTime.MinValue or a null computer.
-                    secrmmevents_out[keyRecordIdArray_count++] = secRMMGetEvent_in.ProcessEventRecord(logwatch_recordid, logwatch_time, logwatch_computer, logwatch_messagetext);
+                    secrmmevents_out[keyRecordIdArray_count++] = secRMMGetEvent_in.ProcessEventRecord(logwatch_messageid, logwatch_time, logwatch_computer, logwatch_messagetext);
                 }
             }
             catch (Exception e)

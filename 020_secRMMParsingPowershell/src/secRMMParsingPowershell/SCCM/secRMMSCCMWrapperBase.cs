@@ -15,16 +15,16 @@ namespace secRMMParsingPowershell.SCCM
         /// </summary>
         protected object GetValueBase(String stringLevelOneValue_in, String stringLevelTwoValue_in)
         {
-            object propertiesNormal;
-            object valueOne;
-            object valueTwo;
+            object propertiesMessage;
+            object valueLevelOne;
+            object propertiesLevelOne;
             object objectValue;
 
-            propertiesNormal = DispatchUtility.Invoke(m_objectMessageRaw, "Properties_", null);
+            propertiesMessage = DispatchUtility.Invoke(m_objectMessageRaw, "Properties_", null);
             // Each "Item" call passes the property name plus a 0 flags argument.
-            valueOne = DispatchUtility.Invoke(DispatchUtility.Invoke(propertiesNormal, "Item", new Object[] {stringLevelOneValue_in, 0 }), "Value", null);
-            valueTwo = DispatchUtility.Invoke(valueOne, "Properties_", null);
-            objectValue = DispatchUtility.Invoke(DispatchUtility.Invoke(valueTwo, "Item", new Object[] { stringLevelTwoValue_in, 0 }), "Value", null);
+            valueLevelOne = DispatchUtility.Invoke(DispatchUtility.Invoke(propertiesMessage, "Item", new Object[] {stringLevelOneValue_in, 0 }), "Value", null);
+            propertiesLevelOne = DispatchUtility.Invoke(valueLevelOne, "Properties_", null);
+            objectValue = DispatchUtility.Invoke(DispatchUtility.Invoke(propertiesLevelOne, "Item", new Object[] { stringLevelTwoValue_in, 0 }), "Value", null);
 
            return (objectValue);
         }
