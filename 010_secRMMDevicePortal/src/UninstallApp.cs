@@ -44,10 +44,10 @@ namespace secRMMDevicePortal
             {
                 if (!string.IsNullOrEmpty(stringPackage))
                 {
-                    Dictionary<string, string> stringArguments = new Dictionary<string, string>();
-                    stringArguments.Add("package", stringPackage);
+                    Dictionary<string, string> dictionaryArguments = new Dictionary<string, string>();
+                    dictionaryArguments.Add("package", stringPackage);
                     
-                    m_stringServerResponse = HttpDeleteExpect200(m_stringRequestURI, stringArguments);
+                    m_stringServerResponse = HttpDeleteExpect200(m_stringRequestURI, dictionaryArguments);
                 }
             }
             return stringReturn;
@@ -76,15 +76,15 @@ namespace secRMMDevicePortal
                     foreach (GetInstalledApps.InstalledPackagesClass installedPackage in installedApps.InstalledPackages)
                     {
                         // A package with a null full name throws here.
-                        string stringLookAtMe = installedPackage.PackageFullName.Trim().ToUpper();
-                        System.Diagnostics.Trace.WriteLine(string.Format("secRMMDevicePortal: UninstallApp, GetPackageFullName, {0}", stringLookAtMe));
+                        string stringPackageInstalled = installedPackage.PackageFullName.Trim().ToUpper();
+                        System.Diagnostics.Trace.WriteLine(string.Format("secRMMDevicePortal: UninstallApp, GetPackageFullName, {0}", stringPackageInstalled));
 
-                        if (stringLookAtMe.StartsWith( stringPackageProvided ))
+                        if (stringPackageInstalled.StartsWith( stringPackageProvided ))
                         {
                             // The trimmed name keeps its original case, since the server needs the
                             // exact full name.
                             lstReturn.Add(installedPackage.PackageFullName.Trim());
-                            System.Diagnostics.Trace.WriteLine(string.Format("secRMMDevicePortal: UninstallApp, GetPackageFullName, {0} matched.", stringLookAtMe));
+                            System.Diagnostics.Trace.WriteLine(string.Format("secRMMDevicePortal: UninstallApp, GetPackageFullName, {0} matched.", stringPackageInstalled));
                         }
                     }
                 }
