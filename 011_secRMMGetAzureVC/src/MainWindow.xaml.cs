@@ -92,21 +92,21 @@ namespace secRMMGetAzureVC
             bool boolResult = false;
             string stringPresentationRequestPayloadTemplateResourceName = null;
 
-            AzureActiveDirectoryVerifiableCredentials.CallAzureRequestServiceRestApiToGetQrCodeImage x = null;
+            AzureActiveDirectoryVerifiableCredentials.CallAzureRequestServiceRestApiToGetQrCodeImage objQrCodeRequest = null;
             if( (((App)Application.Current).m_enumExecutionMode == _enumExecutionMode.Issue))
             {
                 stringPresentationRequestPayloadTemplateResourceName = "secRMMGetAzureVC.secRMMGetAzureVCIssuanceRequestPayloadTemplate.txt";
-                x = new AzureActiveDirectoryVerifiableCredentials.CallAzureRequestServiceRestApiToGetQrCodeImageIssuance();
+                objQrCodeRequest = new AzureActiveDirectoryVerifiableCredentials.CallAzureRequestServiceRestApiToGetQrCodeImageIssuance();
             }
             else
             {
                 stringPresentationRequestPayloadTemplateResourceName = "secRMMGetAzureVC.secRMMGetAzureVCPresentationRequestPayloadTemplate.txt";
-                x = new AzureActiveDirectoryVerifiableCredentials.CallAzureRequestServiceRestApiToGetQrCodeImagePresentation();
+                objQrCodeRequest = new AzureActiveDirectoryVerifiableCredentials.CallAzureRequestServiceRestApiToGetQrCodeImagePresentation();
             }
 
             try
             {
-                boolResult = x.GetQrCode(m_GetApiAccessToken.m_stringAccessToken, stringPresentationRequestPayloadTemplateResourceName);
+                boolResult = objQrCodeRequest.GetQrCode(m_GetApiAccessToken.m_stringAccessToken, stringPresentationRequestPayloadTemplateResourceName);
             }
             catch (Exception exception) {
                 var stringErrorMessage = $"ERROR, could not retrieve QrCode from Azure(1)\n{exception.Message}";
@@ -118,14 +118,14 @@ namespace secRMMGetAzureVC
             // later used to poll for the wallet's answer.
             if (boolResult)
             {
-                m_stringRequestId = x.GetRequestId();
-                m_stringStateId = x.GetStateId();
-                m_BitmapImageQrCode = x.GetQrCodeBitmapImage();
-                m_stringPIN = x.GetPin();
+                m_stringRequestId = objQrCodeRequest.GetRequestId();
+                m_stringStateId = objQrCodeRequest.GetStateId();
+                m_BitmapImageQrCode = objQrCodeRequest.GetQrCodeBitmapImage();
+                m_stringPIN = objQrCodeRequest.GetPin();
             }
             else
             {
-                var stringErrorMessage = $"ERROR, could not retrieve QrCode from Azure(2)\n{x.m_stringErrorMessage}";
+                var stringErrorMessage = $"ERROR, could not retrieve QrCode from Azure(2)\n{objQrCodeRequest.m_stringErrorMessage}";
                 ProcessError(stringErrorMessage);
             }
             return boolResult;
@@ -222,16 +222,16 @@ namespace secRMMGetAzureVC
                 LabelPleaseScanThisQrCode.Visibility = Visibility.Visible;
             });
 
-            AzureActiveDirectoryVerifiableCredentials.CallPrivoriaWebSiteToGetJsonResult x =
+            AzureActiveDirectoryVerifiableCredentials.CallPrivoriaWebSiteToGetJsonResult objResultRequest =
                 new AzureActiveDirectoryVerifiableCredentials.CallPrivoriaWebSiteToGetJsonResult();
 
             Log("GetVerifyCredentialsResults: getting results (from after user scans QrCode)...");
-            bool boolResult = x.GetResultFromJson(m_stringStateId);
+            bool boolResult = objResultRequest.GetResultFromJson(m_stringStateId);
 
             int l_intReturnCode = 0;
             if (boolResult)
             {
-                string stringResults = x.m_stringMessage;
+                string stringResults = objResultRequest.m_stringMessage;
 
                 if (((App)Application.Current).m_enumExecutionMode == _enumExecutionMode.Live )
                 {
@@ -257,7 +257,7 @@ namespace secRMMGetAzureVC
             }
             else
             {
-                string stringMessage = x.m_stringErrorMessage;
+                string stringMessage = objResultRequest.m_stringErrorMessage;
                 ProcessError(stringMessage);
                 l_intReturnCode = (-3);
             }
