@@ -445,11 +445,11 @@ namespace secRMMSafeCopy
 
             string stringTextToSendThroughTcpIp = null;
 
-            CryptographyDll.CryptographyDllWrapper CryptographyDll_f1 = new CryptographyDll.CryptographyDllWrapper();
+            CryptographyDll.CryptographyDllWrapper CryptographyDllWrapper = new CryptographyDll.CryptographyDllWrapper();
 
-            if (CryptographyDll_f1 != null)
+            if (CryptographyDllWrapper != null)
             {
-                stringTextToSendThroughTcpIp = CryptographyDll_f1.Encrypt(WindowsIdentity.GetCurrent().Name);
+                stringTextToSendThroughTcpIp = CryptographyDllWrapper.Encrypt(WindowsIdentity.GetCurrent().Name);
             }
 
             s.Send(Encoding.UTF8.GetBytes(stringTextToSendThroughTcpIp));
@@ -471,9 +471,9 @@ namespace secRMMSafeCopy
             // must send results
             // Blocks until send returns.
 
-            if (CryptographyDll_f1 != null)
+            if (CryptographyDllWrapper != null)
             {
-                stringTextToSendThroughTcpIp = CryptographyDll_f1.Encrypt("Cancelled.");
+                stringTextToSendThroughTcpIp = CryptographyDllWrapper.Encrypt("Cancelled.");
             }
 
             try
@@ -641,8 +641,8 @@ namespace secRMMSafeCopy
             {
                 if (buttonCancel.InvokeRequired)
                 {
-                    MessageReceivedHandler MessageReceivedHandler_f1 = new MessageReceivedHandler(NamedPipeServer_MessageReceived);
-                    Invoke(MessageReceivedHandler_f1, message);
+                    MessageReceivedHandler MessageReceivedHandler = new MessageReceivedHandler(NamedPipeServer_MessageReceived);
+                    Invoke(MessageReceivedHandler, message);
                 }
                 else
                 {

@@ -43,7 +43,7 @@ namespace secRMMSafeCopy
             return m_ImageList.Images.IndexOfKey(stringKey);
         }
 
-        public int AddFileIcon2(string stringKey_in, Image Image_in)
+        public int AddImageIcon(string stringKey_in, Image Image_in)
         {
             if (!m_ImageList.Images.ContainsKey(stringKey_in))
             {
@@ -55,17 +55,17 @@ namespace secRMMSafeCopy
         /// <summary>
         /// A portable device's root icon, one per device.
         /// </summary>
-        public int AddFileIcon3(Form1 Form1_in, string stringKeyPrefix_in, string stringFriendlyName_in, string stringManufacturer_in, string stringUniqueDeviceId_in, Image ImageDefault_in)
+        public int AddWpdRootIcon(Form1 Form1_in, string stringKeyPrefix_in, string stringFriendlyName_in, string stringManufacturer_in, string stringUniqueDeviceId_in, Image ImageDefault_in)
         {
-            return AddFileIcon2(stringKeyPrefix_in + stringUniqueDeviceId_in, ImageDefault_in);
+            return AddImageIcon(stringKeyPrefix_in + stringUniqueDeviceId_in, ImageDefault_in);
         }
 
         /// <summary>
         /// A removable disk's root icon, one per device.
         /// </summary>
-        public int AddFileIcon4(Form1 Form1_in, string stringUniqueDeviceId_in)
+        public int AddRemovableDiskIcon(Form1 Form1_in, string stringUniqueDeviceId_in)
         {
-            return AddFileIcon2(stringUniqueDeviceId_in ?? "Removable Disk",
+            return AddImageIcon(stringUniqueDeviceId_in ?? "Removable Disk",
                 ShellImageList.GetIcon(ShellImageList.GetTypeIndex("Removable Disk"), true).ToBitmap());
         }
     }

@@ -1386,8 +1386,8 @@ namespace secRMMSafeCopy
             stringWPDObjectId_out = null;
 
             // Property names are built from the disk index, for example "strDisk2SerialNumber".
-            string stringTempF1 = stringDisk + stringDiskIndex_in + stringDescription;
-            object ObjectDescription = ManagementObject_in[stringTempF1];
+            string stringPropertyName = stringDisk + stringDiskIndex_in + stringDescription;
+            object ObjectDescription = ManagementObject_in[stringPropertyName];
             String stringDescription2 = null;
             if (ObjectDescription != null)
             {
@@ -1423,8 +1423,8 @@ namespace secRMMSafeCopy
             stringManufacturer_out = stringManufacturer2;
 
             stringResult += stringDescription2 + "\r\n";
-            stringTempF1 = stringDisk + stringDiskIndex_in + stringSerialNumber;
-            object ObjectSerialNumber = ManagementObject_in[stringTempF1];
+            stringPropertyName = stringDisk + stringDiskIndex_in + stringSerialNumber;
+            object ObjectSerialNumber = ManagementObject_in[stringPropertyName];
             String stringSerialNumber2 = null;
 
             if (ObjectSerialNumber != null) 
@@ -1449,8 +1449,8 @@ namespace secRMMSafeCopy
             stringVolumeSerialNumber_out = stringSerialNumber2;
             stringResult += stringSerialNumber2;
 
-            stringTempF1 = stringDisk + stringDiskIndex_in + stringObjectId;
-            object ObjectObjectId = ManagementObject_in[stringTempF1];
+            stringPropertyName = stringDisk + stringDiskIndex_in + stringObjectId;
+            object ObjectObjectId = ManagementObject_in[stringPropertyName];
             String stringObjectId2 = null;
 
             if (ObjectObjectId != null)
@@ -2099,19 +2099,19 @@ namespace secRMMSafeCopy
 
         public int GetNonWPDRootIcon(string stringUniqueDeviceId_in)
         {
-            return this.m_IconListManager.AddFileIcon4(this.m_Form1, stringUniqueDeviceId_in);
+            return this.m_IconListManager.AddRemovableDiskIcon(this.m_Form1, stringUniqueDeviceId_in);
         }
  
         public int GetWPDRootIcon(string stringDeviceFriendlyName_in, string stringManufacturer_in, string stringUniqueDeviceId_in)
         {
             // Image index 3 is the default WPD root image and must exist in the form's image list.
-            return this.m_IconListManager.AddFileIcon3(this.m_Form1, "WPDROOT", stringDeviceFriendlyName_in, stringManufacturer_in, stringUniqueDeviceId_in, this.m_ImageListOfTreeView.Images[3]);
+            return this.m_IconListManager.AddWpdRootIcon(this.m_Form1, "WPDROOT", stringDeviceFriendlyName_in, stringManufacturer_in, stringUniqueDeviceId_in, this.m_ImageListOfTreeView.Images[3]);
         }
 
         public int GetWPDStorageObjectIcon()
 		{
             // Image index 4 is the default storage image and must exist in the form's image list.
-            return this.m_IconListManager.AddFileIcon2("WPDStorage", this.m_ImageListOfTreeView.Images[4]);
+            return this.m_IconListManager.AddImageIcon("WPDStorage", this.m_ImageListOfTreeView.Images[4]);
 		}
 
         // If a tree node is cast as a ShellDll.ShellItem, then return it, else return null.
@@ -2158,7 +2158,7 @@ namespace secRMMSafeCopy
             {
                 TreeNode treeNode = TreeNode_in;
                 stringTreeNodePath = "";
-                string stringDirectoryArc = @"\";
+                string stringPathSeparator = @"\";
                 // Level-0 nodes are the top category nodes and are not part of the disk path.
                 while ((treeNode != null) && (treeNode.Level != 0))
                 {
@@ -2187,7 +2187,7 @@ namespace secRMMSafeCopy
                                         m_stringNodePath = m_TreeNodeTag.m_stringDeviceId;
                                         boolUseStringDeviceId = true;
                                         // A logical disk's path is joined with the system's separator ('\' on Windows).
-                                        stringDirectoryArc = Path.DirectorySeparatorChar.ToString();
+                                        stringPathSeparator = Path.DirectorySeparatorChar.ToString();
                                         stringTreeNodePath = stringTreeNodePath.Replace('\\', Path.DirectorySeparatorChar);
                                     }
                                 }
@@ -2203,7 +2203,7 @@ namespace secRMMSafeCopy
                     // Add directory arc between each text node...
                     if ((stringTreeNodePath.Length != 0) && (!m_stringNodePath.EndsWith(@"\")) && (!m_stringNodePath.EndsWith("/")))
                     {
-                        stringTreeNodePath = stringDirectoryArc + stringTreeNodePath;
+                        stringTreeNodePath = stringPathSeparator + stringTreeNodePath;
                     }
                     stringTreeNodePath = m_stringNodePath + stringTreeNodePath;
                     treeNode = treeNode.Parent;

@@ -183,18 +183,18 @@ namespace secRMMSafeCopy
             bool boolRetry = true;
             string stringError = null;
             stringSubDevicePath = EnumerateDevicePathUsingSDK(stringDeviceId_in, stringStoragePath_in, uintContentType_in, boolRetry, out stringError);
-            bool boolValidateResult = false;
+            bool boolRetryNeeded = false;
             if (stringError != null)
             {
-                boolValidateResult = true;//force a retry as error is returned!
+                boolRetryNeeded = true;//force a retry as error is returned!
             }
             else
             {
-                boolValidateResult = ValidateEnumerateDevicePathData(stringDeviceId_in, stringStoragePath_in, uintContentType_in, stringSubDevicePath);
+                boolRetryNeeded = ValidateEnumerateDevicePathData(stringDeviceId_in, stringStoragePath_in, uintContentType_in, stringSubDevicePath);
             }
             // The second pass runs after an error or when the Apple layout check asks for it. Its
             // result is returned as is, without being validated again.
-            if (boolValidateResult)
+            if (boolRetryNeeded)
             {
                 //If bad result set returned, try again
                 stringSubDevicePath = null;
@@ -258,15 +258,15 @@ namespace secRMMSafeCopy
                         // At the Apple storage root, a listing that includes folders must contain
                         // an entry starting with "DCIM". Otherwise it is treated as a stale
                         // result.
-                        bool boolDictFound = false;
+                        bool boolDcimFound = false;
                         for (int intCnt = 0; intCnt < stringArray_in.Length; intCnt++)
                         {
                             if (stringArray_in[intCnt].StartsWith("DCIM"))
                             {
-                                boolDictFound = true;
+                                boolDcimFound = true;
                             }
                         }
-                        if (!boolDictFound)
+                        if (!boolDcimFound)
                         {
                             boolNotValidated = true;
                         }
