@@ -388,22 +388,22 @@ namespace DeviceTracker
         {
             if (File.Exists(stringFileName_in))
             {
-                string stringFilerTrackerFile = null;
+                string stringEncryptedTrackerData = null;
                 try
                 {
                     // The file is read as UTF-16 text, and that text is what gets decrypted.
                     using (StreamReader streamReader = new StreamReader(stringFileName_in, Encoding.Unicode))
                     {
-                        stringFilerTrackerFile = streamReader.ReadToEnd();
+                        stringEncryptedTrackerData = streamReader.ReadToEnd();
                     }
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show("Error reading secRMM Device Tracker file." + "\n" + ex.Message);
                 }
-                if (stringFilerTrackerFile != null)
+                if (stringEncryptedTrackerData != null)
                 {
-                    ProcessDeviceTrackerData(stringFilerTrackerFile);
+                    ProcessDeviceTrackerData(stringEncryptedTrackerData);
                 }
             }
             else
@@ -412,7 +412,7 @@ namespace DeviceTracker
             }
         }
 
-        private void ProcessDeviceTrackerData(string stringFilerTrackerData_in)
+        private void ProcessDeviceTrackerData(string stringEncryptedTrackerData_in)
         {
             string stringDeviceTrackerData = null;
             CryptographyDll.CryptographyDllWrapper CryptographyDllWrapper = new CryptographyDll.CryptographyDllWrapper();
@@ -420,7 +420,7 @@ namespace DeviceTracker
             {
                 // A failed decrypt shows the error and leaves the data null, so nothing is parsed
                 // and the grid keeps its previous rows.
-                stringDeviceTrackerData = CryptographyDllWrapper.Decrypt(stringFilerTrackerData_in);
+                stringDeviceTrackerData = CryptographyDllWrapper.Decrypt(stringEncryptedTrackerData_in);
             }
             catch (Exception ex)
             {
