@@ -1957,7 +1957,7 @@ namespace secRMMSafeCopy
         }
 
         /// <summary>
-        /// Log copy-cancel action in the SafeCopy Eventlog section, bug #3825375
+        /// Log copy-cancel action in the SafeCopy Eventlog section
         /// </summary>
         /// <param name="stringSource_in"></param>
         /// <param name="stringTarget_in"></param>
