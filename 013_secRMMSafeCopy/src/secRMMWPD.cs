@@ -545,9 +545,6 @@ namespace secRMMSafeCopy
                             boolSuccess = true;
                         }
                     }
-                    // A "1" from the device still yields false when the security check did not
-                    // pass.
-                    boolSuccess = boolSuccess && boolSecurityCheckPassed_in;
                 }
                 catch (COMException CE)
                 {
