@@ -640,8 +640,8 @@ namespace secRMMSafeCopy
                 if ((m_CopyPhase == m_enumCopyPhase.SECURITYCHECK) && m_boolWritingToRemovableMedia)
                 {
                     // In the security-check phase only the check runs; no copy branch is taken.
-                    // The result is stored on the object, and the WPD copy in PROCESS refuses to
-                    // proceed unless boolSecurityCheckPassed is true.
+                    // The result is stored on the object, and the copy in PROCESS (to a device or a
+                    // drive) refuses to proceed unless boolSecurityCheckPassed is true.
                     boolReturn = CopyObject_in.boolSecurityCheckPassed =
                         SecurityCheck(CopyObject_in.stringObjectName,
                         CopyObject_in.stringTargetObjectName, out CopyObject_in.stringSecurityCheckError);
@@ -790,7 +790,8 @@ namespace secRMMSafeCopy
                 {
                     boolActuallyOkayToOverwriteFile = OverwriteExistingFile(CopyObject_in.stringTargetObjectName);
                 }
-                if (boolActuallyOkayToOverwriteFile && m_boolUserHitCancelButton == false)
+                // A file that failed the security check (drive-letter removable media) is not copied.
+                if (boolActuallyOkayToOverwriteFile && m_boolUserHitCancelButton == false && CopyObject_in.boolSecurityCheckPassed)
                 {
                     if (m_CopyPhase == m_enumCopyPhase.PROCESS)
                     {

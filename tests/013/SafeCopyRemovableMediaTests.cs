@@ -245,6 +245,7 @@ namespace Tests.SafeCopy013
             File.WriteAllText("E:/readme.txt", "read me");
             File.WriteAllText(Path.Combine(m_local, "docs/a.txt"), "a");
             File.WriteAllText(Path.Combine(m_local, "docs/b.txt"), "b");
+            File.WriteAllText(Path.Combine(m_local, "b.exe"), "program");
             // a file of the folder whose target a folder takes (Mono copies into a folder of the file's name: two deep)
             File.WriteAllText(Path.Combine(m_local, "docs/c.txt"), "c");
             Directory.CreateDirectory("E:/docs/c.txt/c.txt");
@@ -261,6 +262,10 @@ namespace Tests.SafeCopy013
                     Menu(form, Node(form.treeView2, "E: (SanDisk Cruzer)", "readme.txt"), "toolStripMenuItemDelete");
                     form.treeView2.SelectedNode = Node(form.treeView2, "E: (SanDisk Cruzer)");
                     Menu(form, Node(form.treeView1, Local(m_local + "/docs")), "toolStripMenuItemCopy");
+                    // b.exe (not in the tree: AllowedFileExtensions) copied to the drive as the Copy menu copies a file
+                    var copy = new ActionCopy(1, form);
+                    copy.AddFile(Path.Combine(m_local, "b.exe"), 3, false, null);
+                    new FormCopyOperation(copy, "E:", true, false, true, false).ShowDialog(form);
                 });
 
                 Assert.Equal(new[] { "q1.txt" }, reports);
@@ -271,6 +276,8 @@ namespace Tests.SafeCopy013
                 Assert.Equal("a", File.ReadAllText("E:/docs/a.txt"));
                 Assert.Equal("b", File.ReadAllText("E:/docs/b.txt"));
                 Assert.Contains(m_seen, s => s.StartsWith("copy False: docs completed") && s.Contains("c.txt Access to the path"));
+                Assert.Contains(m_seen, s => s.StartsWith("copy False: b.exe Blocked by policy"));
+                Assert.False(File.Exists("E:/b.exe"));
             }
             finally { Directory.Delete("E:", true); }
         }
