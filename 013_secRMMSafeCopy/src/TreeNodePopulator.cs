@@ -557,15 +557,16 @@ namespace secRMMSafeCopy
                     {
                         // Emptiness is tested on InnerXml while the list is built from InnerText,
                         // so an element with only markup inside passes this test and yields an
-                        // empty entry.
+                        // empty list (every directory allowed).
                         string stringAllowedDirectories = nodeListAllowedUsers[i].InnerXml.Trim();
                         if (stringAllowedDirectories.Length != 0)
                         {
                             char[] chararrayAllowedDirectories = { ';' };
-                            string[] ArrayOfAllowedDirectories = nodeListAllowedUsers[i].InnerText.Trim().Split(chararrayAllowedDirectories);
+                            string[] ArrayOfAllowedDirectories = nodeListAllowedUsers[i].InnerText.Trim().Split(chararrayAllowedDirectories, StringSplitOptions.RemoveEmptyEntries);
                             // With several AllowedDirectories elements, only the last non-empty
-                            // one takes effect. Entries are not trimmed after splitting on ';', so
-                            // surrounding spaces become part of the path.
+                            // one takes effect. Empty entries (a trailing ';') are dropped. Entries
+                            // are not trimmed after splitting on ';', so surrounding spaces become
+                            // part of the path.
                             this.m_ArrayListOfAllowedDirectories = new ArrayList(ArrayOfAllowedDirectories);
                         }
                     }
@@ -1599,7 +1600,7 @@ namespace secRMMSafeCopy
                 {
                     // Don't allow drive letter matching to UNC drives (causes directories to show
                     // up when only files are accessible in UNC drive.
-                    if ((stringAllowedDirectory[1] == ':') && (DirectoryInfo_in.Root.FullName.StartsWith(@"\\"))) 
+                    if ((stringAllowedDirectory.Length > 1) && (stringAllowedDirectory[1] == ':') && (DirectoryInfo_in.Root.FullName.StartsWith(@"\\"))) 
                     {
                         continue;
                     }

@@ -28,7 +28,8 @@ namespace Tests.SafeCopy013
             Directory.CreateDirectory(Path.Combine(Storage, "DCIM"));
             Directory.CreateDirectory(Path.Combine(cimv2, "Win32ext_WPD/Other Phone/Internal Storage"));
             Directory.CreateDirectory(Path.Combine(cimv2, "secRMMSafeCopyWMIProvider"));
-            File.WriteAllText(Path.Combine(cimv2, "secRMMSafeCopyWMIProvider/Default.xml"), "<SafeCopy><AllowedDirectories>" + m_local + "</AllowedDirectories><AllowedSerialNumbers>R58M001;1A2B</AllowedSerialNumbers>" +
+            // (AllowedDirectories ends in a ';', as a policy's list may)
+            File.WriteAllText(Path.Combine(cimv2, "secRMMSafeCopyWMIProvider/Default.xml"), "<SafeCopy><AllowedDirectories>" + m_local + ";</AllowedDirectories><AllowedSerialNumbers>R58M001;1A2B</AllowedSerialNumbers>" +
                 "<AllowedFileExtensions>.txt;.jpg</AllowedFileExtensions><Devices>E:;Internal Storage" + PhoneId + ";Internal Storage\\\\?\\usb#vid_04e8&amp;pid_6860#X9</Devices></SafeCopy>");
             File.WriteAllText(Path.Combine(Storage, "../device.xml"), Instance("strId", PhoneId, "strSerialNumber", "R58M001", "strManufacturer", "Apple Inc.",
                 "strDisk1Name", "Internal Storage", "Model", "iPhone 15"));
