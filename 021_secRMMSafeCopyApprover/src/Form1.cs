@@ -253,6 +253,13 @@ namespace secRMMSafeCopyApprover
                     try
                     {
                         intBytesReceived=m_Socket.Receive(receiveBytes);
+                        // A long request may arrive in several pieces: what follows within half a
+                        // second is read on into the buffer.
+                        while((intBytesReceived!=0) && (intBytesReceived<receiveBytes.Length) &&
+                              m_Socket.Poll(500000, SelectMode.SelectRead) && (m_Socket.Available!=0))
+                        {
+                            intBytesReceived+=m_Socket.Receive(receiveBytes,intBytesReceived,receiveBytes.Length-intBytesReceived,SocketFlags.None);
+                        }
                     }
                     catch (ArgumentNullException eArguementNull)
                     {
@@ -275,8 +282,7 @@ namespace secRMMSafeCopyApprover
                     // the second case "Connect failed." is shown first, and then the stored error.
                     if(intBytesReceived!=0)
                     {
-                        // Only one Receive call is made, so the request must arrive in a single
-                        // read. A read that fills the whole 1048576-byte buffer is refused,
+                        // A request that fills the whole 1048576-byte buffer is refused,
                         // because the message may have been cut off. For example, 1048575 bytes
                         // are decrypted, while 1048576 bytes trigger the "too much data" message.
                         if(intBytesReceived< 1048576)//bytes

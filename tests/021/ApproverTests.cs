@@ -91,7 +91,11 @@ namespace Tests.Approver
                     s.ReceiveTimeout = 20000;
                     byte[] buffer = new byte[65536];
                     approverName = crypt.Decrypt(Encoding.UTF8.GetString(buffer, 0, s.Receive(buffer)));
-                    s.Send(Encoding.UTF8.GetBytes(crypt.Encrypt(request)));
+                    // the request arrives in two pieces, as a long one does over a network
+                    byte[] bytes = Encoding.UTF8.GetBytes(crypt.Encrypt(request));
+                    s.Send(bytes, bytes.Length / 2, SocketFlags.None);
+                    Thread.Sleep(100);
+                    s.Send(bytes, bytes.Length / 2, bytes.Length - bytes.Length / 2, SocketFlags.None);
                     act(ui);
                     int n = s.Receive(buffer);
                     return n == 0 ? null : crypt.Decrypt(Encoding.UTF8.GetString(buffer, 0, n));
