@@ -32,8 +32,8 @@ namespace installedApps
                     System.Console.WriteLine(stringResultInfo);
                 }
             }
-            // Reached when no PIN is required, output is redirected, or the PIN step returned
-            // nothing (paired); the app list is then requested.
+            // Reached when no PIN is required or the PIN step returned nothing (paired); the app
+            // list is then requested.
             if (!fConnected)
             {
                 stringResultInfo = secRMMDevicePortalServer.GetInstalledApps();
@@ -48,9 +48,16 @@ namespace installedApps
                     }
                 }
             }
+            else
+            {
+                // The PIN was not asked for, or the pairing failed (its error is printed above).
+                exitCode = ExitCode.Error;
+                if (string.IsNullOrEmpty(stringResultInfo))
+                {
+                    System.Console.WriteLine("Error: " + stringDefaultHost + " requires a security PIN, which is asked for only in a console.");
+                }
+            }
 
-
-            // Always returns Success; Error is never assigned.
             return (int)exitCode;
         }
 

@@ -19,8 +19,8 @@ namespace deviceinfo
             string response = String.Empty;
 
             bool securityPinRequired = serverConnection.IsSecurityPinRequired(device);
-            // With redirected output there is no prompt, so a PIN-protected portal yields no
-            // output.
+            // With redirected output there is no prompt, so a PIN-protected portal yields an
+            // error.
             if (securityPinRequired && !Console.IsOutputRedirected)
             {
                 response = ConnectToDevice(device, serverConnection);
@@ -49,6 +49,15 @@ namespace deviceinfo
                         // removes it along with other trailing whitespace.
                         Console.WriteLine(strOutput.TrimEnd());
                     }
+                }
+            }
+            else
+            {
+                // The PIN was not asked for, or the pairing failed (its error is printed above).
+                ret_val = ExitCode.Error;
+                if (String.IsNullOrEmpty(response))
+                {
+                    Console.WriteLine("Error: " + device + " requires a security PIN, which is asked for only in a console.");
                 }
             }
             

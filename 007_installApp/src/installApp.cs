@@ -70,8 +70,8 @@ namespace installApp
             secRMMDevicePortal.secRMMDevicePortalServer mydev = new secRMMDevicePortal.secRMMDevicePortalServer();
 
             // Only an interactive console is prompted; with output redirected the PIN step is
-            // skipped, the install is not attempted, and errorMessage stays empty, so the tool
-            // exits with Success.
+            // skipped, the install is not attempted, and an error is returned (the tool still
+            // exits with Success, as for install errors).
             bool needSecutiryPIN = mydev.IsSecurityPinRequired(stringHost);
             if (needSecutiryPIN && !Console.IsOutputRedirected)
             {               
@@ -88,6 +88,10 @@ namespace installApp
                 // Reached only when no PIN is needed or the connect call returned no error;
                 // the install result, like a connect error, is returned and Main prints it.
                 errorMessage = mydev.InstallApp(stringAppxFileName_in);
+            }
+            else if (string.IsNullOrEmpty(errorMessage))
+            {
+                errorMessage = "Error: " + stringHost + " requires a security PIN, which is asked for only in a console.";
             }
 
             return errorMessage;

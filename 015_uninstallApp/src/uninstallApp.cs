@@ -7,12 +7,14 @@ namespace uninstallApp
     {
 
         /// <summary>
-        /// Returned as the process exit code. 0 is success; -1 means no package name was given.
+        /// Returned as the process exit code. 0 is success; -1 means no package name was given;
+        /// -2 that the device could not be connected to.
         /// </summary>
         enum ExitCode
         {
             Success = 0,
-            ErrorPackageFullNameNotPassedIn = -1
+            ErrorPackageFullNameNotPassedIn = -1,
+            ErrorDeviceNotConnected = -2
         }
 
         static int Main(string[] args)
@@ -36,6 +38,7 @@ namespace uninstallApp
                     if (!String.IsNullOrEmpty(stringReturn))
                     {
                         Console.WriteLine(stringReturn);
+                        exitCode = ExitCode.ErrorDeviceNotConnected;
                     }
                 }
                 else
@@ -60,8 +63,8 @@ namespace uninstallApp
 
             secRMMDevicePortal.secRMMDevicePortalServer secRMMDevicePortalServer = new secRMMDevicePortal.secRMMDevicePortalServer();
             bool bPinRequired = secRMMDevicePortalServer.IsSecurityPinRequired(stringHost);
-            // With redirected output there is no prompt, so bPinRequired stays true and the
-            // uninstall is skipped. The empty result makes Main print nothing and exit with 0.
+            // With redirected output there is no prompt, so bPinRequired stays true, the
+            // uninstall is skipped and an error is returned to Main for printing.
             if (bPinRequired && !Console.IsOutputRedirected)
             {
                 stringReturn = ConnectToDevice(stringHost, secRMMDevicePortalServer);
@@ -88,6 +91,10 @@ namespace uninstallApp
                     stringReturn = String.Empty;
 
                 }
+            }
+            else if (String.IsNullOrEmpty(stringReturn))
+            {
+                stringReturn = "Error: " + stringHost + " requires a security PIN, which is asked for only in a console.";
             }
             return stringReturn;
         }

@@ -19,6 +19,19 @@ namespace Tests
         }
 
         [Fact]
+        public void PinThatCannotBeAskedForIsAnError()
+        {
+            using (var portal = new DevicePortalStandIn("4KX9QZ"))
+            {
+                // output redirected: no prompt, so nothing is uninstalled
+                var result = portal.Tool("015_uninstallApp", "uninstallApp.exe", "fabrikam");
+                Assert.Contains("security PIN", result.Output);
+                Assert.NotEqual(0, result.Code);
+                Assert.DoesNotContain("DELETE", portal.Log);
+            }
+        }
+
+        [Fact]
         public void BlankNameIsAnError()
         {
             var result = Run.Mono(Run.Exe("015_uninstallApp", "uninstallApp.exe"), "\" \"");
