@@ -609,11 +609,15 @@ namespace secRMMParsing
         {
 
 
-            // The first field is written without a leading comma. Values are written unquoted and
-            // unescaped.
+            // The first field is written without a leading comma. A value holding a comma, quote or
+            // line break is quoted, with its quotes doubled.
             if (m_StringBuilder.Length != 0)
             {
                 m_StringBuilder.Append(",");
+            }
+            if ((stringColumnValue_in != null) && (stringColumnValue_in.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) != -1))
+            {
+                stringColumnValue_in = "\"" + stringColumnValue_in.Replace("\"", "\"\"") + "\"";
             }
 
             m_StringBuilder.AppendFormat("{0}", stringColumnValue_in);

@@ -31,6 +31,9 @@ namespace Tests.Parsing
                 record.ListColumValues);
 
             Assert.Equal(string.Join(",", record.ListColumValues), record.Output("All", "csv"));
+            // a value holding a comma or a quote is quoted, its quotes doubled
+            var quoted = new secRMMParsing.secRMMParsing().ProcessEventRecord(500, Time, "PC1", Message500.Replace("q3.docx", "q3, \"final\".docx"));
+            Assert.Contains(",USBSTOR\\DISK&VEN_SANDISK,\"E:\\reports\\q3, \"\"final\"\".docx\",\"C:\\work\\q3, \"\"final\"\".docx\",20480,", quoted.Output("All", "csv"));
 
             string xml = record.Output("OnlyRelevantColumns", "xml");
             Assert.StartsWith("  <secRMMEvent class=\"secRMMEventUserAuthorizationFailed\">\n    <Event>USER AUTHORIZATION</Event>\n", xml);
