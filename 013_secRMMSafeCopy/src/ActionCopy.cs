@@ -786,7 +786,8 @@ namespace secRMMSafeCopy
                 if (m_CopyPhase == m_enumCopyPhase.PROCESS &&
                     File.Exists(CopyObject_in.stringTargetObjectName) &&
                     m_boolPromptUserOnFileReplace &&
-                    m_boolUserHitCancelButton == false)
+                    m_boolUserHitCancelButton == false &&
+                    CopyObject_in.boolSecurityCheckPassed)
                 {
                     boolActuallyOkayToOverwriteFile = OverwriteExistingFile(CopyObject_in.stringTargetObjectName);
                 }
